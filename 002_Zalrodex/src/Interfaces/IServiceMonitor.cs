@@ -1,0 +1,9 @@
+namespace Zalrodex.Interfaces;
+
+public interface IServiceMonitor
+{
+    /// <summary>
+    /// Starts the monitor.
+    /// </summary>
+    void Start();
+}
