@@ -872,11 +872,12 @@ namespace Zalrodex
                 Console.WriteLine("[WebUIListener] NEW CARD EVENT: " + newEvent);
             switch (newEvent)
             {
-                case CARD_EVENT.STATUS_CHANGED:
-                case CARD_EVENT.READING:
-                case CARD_EVENT.READ_SUCCESS:
-                case CARD_EVENT.READ_ERROR:
-                case CARD_EVENT.NEW_CARD:
+                case CARD_EVENT.READ_CARD_INFO:
+                case CARD_EVENT.DOWNLOAD_DRIVER_CARD_DATA:
+                case CARD_EVENT.CLEAR_CARD_INFO:
+                case CARD_EVENT.READER_CONNECTED:
+                case CARD_EVENT.READER_DISCONNECTED:
+                case CARD_EVENT.CARD_ASSIGNATION_CHANGED:
                     AddNotification(NOTIFICATION_EVENT.SEND_STATUS);
                     return;
 

@@ -1,4 +1,3 @@
-using Zalrodex.Database.Models;
 using Zalrodex.Interfaces;
 using Zalrodex.Log;
 using Zalrodex.Models;
@@ -26,6 +25,14 @@ namespace Zalrodex.Database
         private uint _lastConsoleVerification;
         private uint _lastUiConsoleVerification;
         private uint _lastSwUpgradeRequest;
+
+        public DatabaseConnectionManager(IConfig config, IDatabaseVersionChecker databaseVersionChecker,
+            ISqLiteDatabase sqLiteDatabase)
+        {
+            _config = config;
+            _databaseVersionChecker = databaseVersionChecker;
+            _sqLiteDatabase = sqLiteDatabase;
+        }
 
         /// <summary>
         /// The key is username plus "_" plus database name, so "fleet" with "prod" gives

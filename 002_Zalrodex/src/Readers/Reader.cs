@@ -18,7 +18,6 @@ using Zalrodex.Util;
 using Zalrodex.Readers.PCSC;
 using Geotab.Checkmate.ObjectModel.Tachograph.CompanyCards;
 using System.Globalization;
-using Geotab.Internal.MyAdmin.APILib;
 
 namespace Zalrodex.Readers
 {

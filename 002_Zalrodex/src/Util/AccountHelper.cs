@@ -9,7 +9,6 @@ using System.Linq;
 using Geotab.Checkmate.Web;
 using System.Collections.Concurrent;
 using Geotab.Checkmate;
-using Zalrodex.Logger;
 
 namespace Zalrodex.Util
 {
@@ -48,7 +47,7 @@ namespace Zalrodex.Util
         /// <summary>
         /// Obtains the databases from a Partner account
         /// </summary>
-        public static Boolean GetDatabasesFromPartner(Models.Account account, out ConcurrentDictionary<string, Database> databases)
+        public static Boolean GetDatabasesFromPartner(Models.Account account, out ConcurrentDictionary<string, Models.Database> databases)
         {
             // The out value is set before any call so that a caller never sees it unassigned, even
             // when the first request throws.

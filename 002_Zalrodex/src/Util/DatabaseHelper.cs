@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Zalrodex.Interfaces;
 using Zalrodex.Readers;
 using Zalrodex.Models;
-using Zalrodex.Logger;
 using Geotab.Checkmate.ObjectModel.Tachograph.Files;
 
 namespace Zalrodex.Util
@@ -41,7 +40,7 @@ namespace Zalrodex.Util
                     foreach (KeyValuePair<string, Account> account in config.Accounts)
                     {
                         // To access the list of assigned cards only if the account has databases
-                        if (account.Value.Databases.TryGetValue(database, out Database? correctDatabase))
+                        if (account.Value.Databases.TryGetValue(database, out Models.Database? correctDatabase))
                         {
                             
                             // only if the list is not empty or null

@@ -5,7 +5,6 @@ using System.Text;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Zalrodex.Interfaces;
-using Zalrodex.Helpers;
 
 namespace Zalrodex.Util
 {

@@ -1,3 +1,4 @@
+using AppStart;
 using Zalrodex.Http;
 using Zalrodex.Interfaces;
 using Newtonsoft.Json;

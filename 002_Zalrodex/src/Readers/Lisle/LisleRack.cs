@@ -1,6 +1,5 @@
 using System;
 
-using Geotab.Checkmate.ObjectModel.Engine;
 
 using Zalrodex;
 using System.Runtime.InteropServices;
