@@ -30,3 +30,16 @@ public enum CARD_STATE
     // The card is in shared mode and was reset by another process with disposition Unpower
     UNPOWERED = 0x00000400
 }
+
+/// <summary>
+/// What the reader is doing with its card; Reader.Status holds it as an int for the web front end
+/// (0, CARD_NONE, is also what ReadDriverCard resets it to).
+/// </summary>
+public enum CardState
+{
+    CARD_NONE = 0,
+    CARD_WAITING_FOR_ASSIGNATION,
+    CARD_PROCESSING_JOBS,
+    CARD_REMOVED,
+    CARD_ERROR
+}

@@ -23,7 +23,7 @@ public interface ISmartCard
     /// received.
     /// </summary>
     bool Transmit(byte[] pbSendBuffer, uint cbSendLength, byte[] pbRecvBuffer, ref uint pcbRecvLength);
-    PCSCResponse Transmit(byte cla, byte Ins, byte P1, byte P2, int Le, byte[] Data);
+    PCSCResponse Transmit(byte cla, byte Ins, byte P1, byte P2, int Le, byte[]? Data = null);
     /// <summary>
     /// Returns the raw bytes of a reader attribute.
     /// </summary>

@@ -408,8 +408,8 @@ namespace Zalrodex.Readers
                     {
                         if (Card == CardType.CARD_TACHO_COMPANY)
                         {
-                            var disconnect = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                                new Y<string, CompanyCard>("DISCONNECT", new CompanyCard
+                            var disconnect = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                                new KeyValuePair<string, CompanyCard>("DISCONNECT", new CompanyCard
                                 {
                                     atr = _atr,
                                     icc = ParsedICC,
@@ -430,8 +430,8 @@ namespace Zalrodex.Readers
                             _connections.Add(newConnection);
                             if (Card == CardType.CARD_TACHO_COMPANY)
                             {
-                                var connect = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                                    new Y<string, CompanyCard>("CONNECT", Gen == CardGen.G2 ? new CompanyCard
+                                var connect = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                                    new KeyValuePair<string, CompanyCard>("CONNECT", Gen == CardGen.G2 ? new CompanyCard
                                     {
                                         atr = _atr,
                                         icc = ParsedICC,
@@ -457,8 +457,8 @@ namespace Zalrodex.Readers
                                         _config.EnqueueMessage(connect, newConnection.CurrentDatabase.Name);
                                         if (CompanyCardInUse)
                                         {
-                                            var busy = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                                                new Y<string, CompanyCard>("CHANGE", new CompanyCard
+                                            var busy = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                                                new KeyValuePair<string, CompanyCard>("CHANGE", new CompanyCard
                                                 {
                                                     atr = _atr,
                                                     icc = ParsedICC,
@@ -725,8 +725,8 @@ namespace Zalrodex.Readers
                     {
                         DatabaseUsingCompanyCard = dbc.CurrentDatabase.Name;
                         CompanyCardInUse = true;
-                        var status = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                            new Y<string, CompanyCard>("CHANGE", new CompanyCard
+                        var status = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                            new KeyValuePair<string, CompanyCard>("CHANGE", new CompanyCard
                             {
                                 atr = _atr,
                                 icc = ParsedICC,
@@ -760,7 +760,7 @@ namespace Zalrodex.Readers
                     }
                     // The reply is the echoed tag, then 0x92, then the raw card answer.
                     var combined = Combine(new byte[]{ cmd[0], 0x92 }, receiveData);
-                    _config.EnqueueMessage(new V<string, object, Y<string, string>>("REPLY_TO_JOB", _config.StateInformation, new Y<string, string>(job.Id, Convert.ToBase64String(combined))), dbc.CurrentDatabase.Name);
+                    _config.EnqueueMessage(new ValueTuple<string, object, KeyValuePair<string, string>>("REPLY_TO_JOB", _config.StateInformation, new KeyValuePair<string, string>(job.Id, Convert.ToBase64String(combined))), dbc.CurrentDatabase.Name);
                     Console.WriteLine($"[{CardId("company")}_{dbc.CurrentDatabase.Name}] EnQueued job {job.Id} with {Convert.ToBase64String(combined)} - {Convert.ToHexString(combined)}");
 
                     // An answer starting with 0x81 and having one of these exact lengths is taken
@@ -815,8 +815,8 @@ namespace Zalrodex.Readers
                 status = TachographCompanyCardStatus.Available.ToString(),
             };
 
-            var status = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                new Y<string, CompanyCard>("CHANGE", companyCard));
+            var status = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                new KeyValuePair<string, CompanyCard>("CHANGE", companyCard));
 
             // A database is notified only if it is still known to the connection manager and
             // passes IsConnectionOk. The holder itself is excluded.
@@ -902,8 +902,8 @@ namespace Zalrodex.Readers
                             Console.WriteLine($"[{CardId("company")}_{dbc.CurrentDatabase.Name}] SendUpdateToCoordinatorTask - skipped: {Newtonsoft.Json.JsonConvert.SerializeObject(dbc.CurrentDatabase)}");
                             continue;
                         }
-                        var update = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                            new Y<string, CompanyCard>("UPDATE", Gen == CardGen.G1 && CardHolder == "" ? new CompanyCard
+                        var update = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                            new KeyValuePair<string, CompanyCard>("UPDATE", Gen == CardGen.G1 && CardHolder == "" ? new CompanyCard
                             {
                                 atr = _atr,
                                 icc = ParsedICC,
@@ -958,8 +958,8 @@ namespace Zalrodex.Readers
 
                             if (CompanyCardInUse && DatabaseUsingCompanyCard == dbc.CurrentDatabase.Name && (_lastJobRequest + _config.CardWaitChangeToAvailable) < Parser.time())
                             {
-                                var update = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                                    new Y<string, CompanyCard>("CHANGE", Gen == CardGen.G2 ? new CompanyCard
+                                var update = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                                    new KeyValuePair<string, CompanyCard>("CHANGE", Gen == CardGen.G2 ? new CompanyCard
                                     {
                                         atr = _atr,
                                         icc = ParsedICC,
@@ -1073,7 +1073,7 @@ namespace Zalrodex.Readers
             // Each session starts a fresh list, so databases from a previous card never carry
             // over.
             _connections = new List<DatabaseConnection>();
-            Status = (int)BasicToolbox.CardState.CARD_WAITING_FOR_ASSIGNATION; //waiting assignation
+            Status = (int)CardState.CARD_WAITING_FOR_ASSIGNATION; //waiting assignation
             Console.WriteLine("["+CardId("company")+"] Waiting for assignation");
 
             AssignedDatabases = "";
@@ -1119,7 +1119,7 @@ namespace Zalrodex.Readers
             ct.WaitHandle.WaitOne(5000);
 
             Console.WriteLine("["+CardId("company")+"] Assignation found: " + AssignedDatabases);
-            Status = (int)BasicToolbox.CardState.CARD_PROCESSING_JOBS;
+            Status = (int)CardState.CARD_PROCESSING_JOBS;
 
             if (Gen == CardGen.G1)
             {
@@ -1143,8 +1143,8 @@ namespace Zalrodex.Readers
 
             // G1 cards announce only atr, icc and source, because their identity may still be
             // unknown at this point.
-            var connect = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                new Y<string, CompanyCard>("CONNECT", Gen == CardGen.G2 ? new CompanyCard
+            var connect = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                new KeyValuePair<string, CompanyCard>("CONNECT", Gen == CardGen.G2 ? new CompanyCard
                 {
                     atr = _atr,
                     icc = ParsedICC,
@@ -1188,8 +1188,8 @@ namespace Zalrodex.Readers
             // FetchG1CardInformationTask, because that task is not started for G2.
             WaitHandle.WaitAll(_waitHandles);
             Status = (int)CardState.CARD_REMOVED;
-            var disconnect = new V<string, object, Y<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
-                new Y<string, CompanyCard>("DISCONNECT", new CompanyCard
+            var disconnect = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
+                new KeyValuePair<string, CompanyCard>("DISCONNECT", new CompanyCard
                 {
                     atr = _atr,
                     icc = ParsedICC,
@@ -1227,7 +1227,7 @@ namespace Zalrodex.Readers
             LastDownload = (uint)tacoGetInt32(file20e, 0);
 
             _connections = new List<DatabaseConnection>();
-            Status = (int)BasicToolbox.CardState.CARD_WAITING_FOR_ASSIGNATION; //waiting assignation
+            Status = (int)CardState.CARD_WAITING_FOR_ASSIGNATION; //waiting assignation
             NotifyChange(CARD_EVENT.READ_CARD_INITIAL_DATA);
             Console.WriteLine("["+CardId("driver")+"] Checking assignations");
             AssignedDatabases = "";
@@ -1262,7 +1262,7 @@ namespace Zalrodex.Readers
                 
             }
             Console.WriteLine(AssignedDatabases != "" ? "["+CardId("driver")+"] Assignation found: " + AssignedDatabases : "["+CardId("driver")+"] No assignations found");
-            Status = (int)BasicToolbox.CardState.CARD_PROCESSING_JOBS;
+            Status = (int)CardState.CARD_PROCESSING_JOBS;
             Download = true;
             // Download starts as true, so one download runs right after insertion. Later downloads
             // run only when ChangeAssignations sets the flag again.

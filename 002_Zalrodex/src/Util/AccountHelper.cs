@@ -22,7 +22,7 @@ namespace Zalrodex.Util
             // One entry is built per input object, in input order; an empty list gives an empty
             // result. Every entry starts with an empty session id and the TGD file format
             // regardless of the stored settings.
-            List<Models.Database> databasesArray = new List<Database>();
+            List<Models.Database> databasesArray = new List<Models.Database>();
             foreach (dynamic data in databases)
             {
                 databasesArray.Add(

@@ -40,7 +40,7 @@ namespace Zalrodex.Util
                     foreach (KeyValuePair<string, Account> account in config.Accounts)
                     {
                         // To access the list of assigned cards only if the account has databases
-                        if (account.Value.Databases.TryGetValue(database, out Models.Database? correctDatabase))
+                        if (account.Value.Databases.TryGetValue(database, out Models.Database correctDatabase))
                         {
                             
                             // only if the list is not empty or null

@@ -137,7 +137,7 @@ public class LisleMux
             {
                 var c = (StatusResponseCode)(packet.data[i] & 0x1F);
                 var status = false;
-                if (c == StatusResponseCode.EndOfGlobalReaderStateData)
+                if (c == StatusResponseCode.NoCardAtAddress)
                 {
                     break;
                 }
@@ -160,9 +160,9 @@ public class LisleMux
             return;
         }
             
-        if (packet.InstructionCode == InstructionCode.InstructionResponses)
+        if (packet.InstructionCode == InstructionCode.StatusRequest)
         {
-            if ((packet.StatusResponseCode == StatusResponseCode.ReaderIsTurnedOff) ||
+            if ((packet.StatusResponseCode == StatusResponseCode.NoCardAtAddress) ||
                 (packet.StatusResponseCode == StatusResponseCode.NoCardInReader))
             {
                 // Status replies keep presence per channel current. Every packet except the global

@@ -139,7 +139,7 @@ namespace Zalrodex.Readers.Lisle
                 byte[] data = new byte[(int)cbSendLength];
                 Array.Copy(pbSendBuffer, data, cbSendLength);
                 LislePacket response;
-                if (mux.muxTransfer(new LislePacket((byte)channel, (byte)(InstructionCode.TransmitViaSlot), data), InstructionCode.StatusRequest, out response) &&
+                if (mux.muxTransfer(new LislePacket((byte)channel, (byte)(InstructionCode.PassAttachedDataToCard), data), InstructionCode.StatusRequest, out response) &&
                     (response.StatusResponseCode == StatusResponseCode.CardInReaderResultAttached))
                 {
                     // The caller's buffer must hold the whole response; pcbRecvLength is not
@@ -164,7 +164,7 @@ namespace Zalrodex.Readers.Lisle
         /// Builds a short APDU: CLA INS P1 P2, then either Lc plus the data or an optional Le. Data
         /// and Le are never both sent, and lengths over 255 are cut to one byte.
         /// </summary>
-        public PCSCResponse Transmit(byte cla, byte Ins, byte P1, byte P2, int Le, byte[] Data)
+        public PCSCResponse Transmit(byte cla, byte Ins, byte P1, byte P2, int Le, byte[]? Data = null)
         {
             byte[] sendBuffer = null;
             byte[] recvbuffer = new byte[512];

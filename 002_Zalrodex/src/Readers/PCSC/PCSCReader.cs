@@ -287,7 +287,7 @@ internal class PCSCReader : ISmartCard
     /// ending in 0x10. Three data bytes give 8 bytes with Lc 3, and le is then not sent. Any
     /// failure returns null.
     /// </summary>
-    public PCSCResponse Transmit(byte cla, byte ins, byte p1, byte p2, int le, byte[] data)
+    public PCSCResponse Transmit(byte cla, byte ins, byte p1, byte p2, int le, byte[]? data = null)
     {
         try
         {
