@@ -12,7 +12,14 @@ POST /control/job           {"database", "job": {"cardIcc", "data"}} or {"databa
                             queues a job for READ_JOB, which hands it out once; answers {"id"}
 GET  /control/messages      every RCS message received so far (also printed)
 
-The state file is read again whenever it changes; see example-state.json for its format.
+The state file (JSON, see example-state.json) is read again whenever it changes:
+  users:        {name: {password, databases: {db: ["files", "cards"]}, state: active|archived|suspended|lockedOut,
+                        callLimit: calls a minute, roles: ["Reseller"], accounts: {accountId: [partner databases]}}}
+  databases:    {db: {tachographModule: true|false, fileFormat: 0 TGD | 1 DDD | 2 V1B}}
+  files:        {db: [{name, kind: driver|vehicle, date: ISO 8601, data: base64}]}  (feed version = position)
+  companyCards: {icc (16 hex digits): {cardNumber, companyName, cardAuthority, address, validity, expiry}}
+  sessionLifetime: seconds
+Example job: curl -X POST 127.0.0.1:PORT/control/job -d '{"database": "acme", "cmdJob": {"type": "REBOOT"}}'
 """
 import argparse, base64, itertools, json, os, threading, time, uuid
 from datetime import datetime, timezone
@@ -35,12 +42,16 @@ class ApiError(Exception):
 
 
 def load_state():
+    """Reads the state file again when it changed; a half-written file keeps the previous state."""
     global state, state_mtime
-    mtime = os.path.getmtime(args.state)
-    if mtime != state_mtime:
-        with open(args.state) as f:
-            state = json.load(f)
-        state_mtime = mtime
+    st = os.stat(args.state)
+    if (st.st_mtime_ns, st.st_size) != state_mtime:
+        try:
+            with open(args.state) as f:
+                state = json.load(f)
+            state_mtime = (st.st_mtime_ns, st.st_size)
+        except ValueError as e:
+            print("STATE not read:", e, flush=True)
 
 
 def parse_date(text):

@@ -17,7 +17,7 @@ public sealed class FleetServer : IDisposable
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("fleetserver").FullName;
     public string Url { get; }
-    public string StateFile => Path.Combine(Dir, "state.json");
+    private string StateFile => Path.Combine(Dir, "state.json");
     public string Uploads => Path.Combine(Dir, "uploads");
 
     public FleetServer(JObject state)
@@ -27,7 +27,7 @@ public sealed class FleetServer : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = "http://127.0.0.1:" + port;
-        File.WriteAllText(StateFile, state.ToString());
+        SetState(state);
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs/fleetserver/fleetserver.py")))
@@ -52,6 +52,13 @@ public sealed class FleetServer : IDisposable
         job["database"] = database;
         var answer = Http.PostAsync(Url + "/control/job", new StringContent(job.ToString())).Result;
         return (string)JObject.Parse(answer.Content.ReadAsStringAsync().Result)["id"]!;
+    }
+
+    /// <summary>Replaces the state file at once; the server reads it again on its next call.</summary>
+    public void SetState(JObject state)
+    {
+        File.WriteAllText(StateFile + ".new", state.ToString());
+        File.Move(StateFile + ".new", StateFile, true);
     }
 
     public JArray Messages() => JArray.Parse(Http.GetStringAsync(Url + "/control/messages").Result);

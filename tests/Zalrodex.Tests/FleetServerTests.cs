@@ -144,7 +144,7 @@ public sealed class FleetServerTests : IDisposable
         File.Delete(vehicle);
         var state = (JObject)State.DeepClone();
         ((JArray)state["files"]!["acme"]!).Add(JObject.Parse("""{"name": "C_ROE", "kind": "driver", "date": "2023-01-01T00:00:00Z", "data": "AAIDBA=="}"""));
-        File.WriteAllText(_server.StateFile, state.ToString());
+        _server.SetState(state);
         Wait.For(() => File.Exists(Path.Combine(dir, "driver", "C_ROE.DDD")));
         Assert.False(File.Exists(driver) || File.Exists(vehicle));
     }
@@ -195,7 +195,7 @@ public sealed class FleetServerTests : IDisposable
 
             var state = (JObject)State.DeepClone();
             state["users"]!["partner"]!["accounts"]!["ACME01"] = new JArray("partnerdb1", "partnerdb3");
-            File.WriteAllText(_server.StateFile, state.ToString());
+            _server.SetState(state);
             Assert.True(AccountHelper.GetDatabasesFromPartner(account, out var databases));
             Assert.Equal(["partnerdb1", "partnerdb3"], databases.Keys.Order());
         }
