@@ -92,7 +92,7 @@ public interface IConfig
     object RemoveDatabaseLock { get; internal set; }
 
     /// <summary>
-    /// The duration (in milliseconds) that specifies how long a card must remain inactive before it is considered as not in use.
+    /// The duration (in seconds, the unit of Parser.time()) that specifies how long a card must remain inactive before it is considered as not in use.
     /// This is typically used to manage scenarios where a Tachograph Reader's state appears as non-idle, yet there is no active 
     /// connection to a card. It ensures that any temporary inactivity does not prematurely classify the card as disconnected.
     /// </summary>
