@@ -125,7 +125,14 @@ internal class CardReader(nint card, PROTOCOL protocol) : ICardReader
     {
         var value = new byte[264];
         var length = (nuint)value.Length;
-        PcscLite.Check(PcscLite.SCardGetAttrib(card, (nuint)(uint)attributeId, value, ref length));
+        var rc = PcscLite.SCardGetAttrib(card, (nuint)(uint)attributeId, value, ref length);
+        // Some drivers (vpcd) give the ATR only under the IFD handler tag TAG_IFD_ATR (0x0303).
+        if (rc != 0 && (uint)attributeId == 0x00090303)
+        {
+            length = (nuint)value.Length;
+            rc = PcscLite.SCardGetAttrib(card, 0x0303, value, ref length);
+        }
+        PcscLite.Check(rc);
         return value[..(int)length];
     }
 

@@ -326,6 +326,19 @@ class Card:
         return body + tlv(b"\x8E", hmac.new(self.session, body, hashlib.sha256).digest()[:self.mac_len]), b"\x90\x00"
 
 
+def receive(sock, n):
+    data = b""
+    while len(data) < n:
+        # vpcd writes the length and the message apart: acknowledge at once, or each message
+        # waits for the delayed ACK.
+        sock.setsockopt(socket.IPPROTO_TCP, socket.TCP_QUICKACK, 1)
+        chunk = sock.recv(n - len(data))
+        if not chunk:
+            break
+        data += chunk
+    return data
+
+
 def serve(card, host, port):
     while True:
         try:
@@ -335,12 +348,12 @@ def serve(card, host, port):
             continue
         print("[tachocard] connected to vpcd %s:%d" % (host, port), flush=True)
         try:
-            f = sock.makefile("rb")
+            sock.setsockopt(socket.IPPROTO_TCP, socket.TCP_NODELAY, 1)
             while True:
-                head = f.read(2)
+                head = receive(sock, 2)
                 if len(head) < 2:
                     break
-                msg = f.read(struct.unpack(">H", head)[0])
+                msg = receive(sock, struct.unpack(">H", head)[0])
                 if len(msg) == 1 and msg[0] in (0, 1, 2):  # power off, power on, reset
                     card.reset()
                     continue

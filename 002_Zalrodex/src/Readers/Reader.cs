@@ -1182,10 +1182,14 @@ namespace Zalrodex.Readers
             {                
                 new Thread(FetchG1CardInformationTask).Start(ct);
             }
+            else
+            {
+                ((ManualResetEvent)_waitHandles[2]).Set();
+            }
             // Blocks until the card is removed or the thread is stopped.
             ct.WaitHandle.WaitOne();
-            // All three handles must be set. For a G2 card, handle 2 is never set by
-            // FetchG1CardInformationTask, because that task is not started for G2.
+            // All three handles must be set; for a G2 card handle 2 was set above, as
+            // FetchG1CardInformationTask is not started for G2.
             WaitHandle.WaitAll(_waitHandles);
             Status = (int)CardState.CARD_REMOVED;
             var disconnect = new ValueTuple<string, object, KeyValuePair<string, CompanyCard>>("SEND_CARDS_INFO", _config.StateInformation,
@@ -2003,7 +2007,7 @@ namespace Zalrodex.Readers
                 // with invalid characters replaced by "_".
                 var downloadPath = Parser.FilePathClean(this._config.DownloadDir + Path.DirectorySeparatorChar + String.Join("_", database.Split(Path.GetInvalidFileNameChars())), true);
                 Directory.CreateDirectory(downloadPath);
-                File.Copy(sFileName, Path.Combine(downloadPath, newFile));
+                File.Copy(sFileName, Path.Combine(downloadPath, newFile), true);
             }
             File.Delete(sFileName);
 
