@@ -165,7 +165,7 @@ public sealed class FleetServerTests : IDisposable
         Dictionary<string, JObject> Replies() => _server.Messages().Where(m => (string)m["type"]! == "REPLY_TO_JOB")
             .ToDictionary(m => (string)m["payload"]!["Key"]!, m => JObject.Parse((string)m["payload"]!["Value"]!));
         Wait.For(() => Replies().ContainsKey(logs) && Replies().ContainsKey(todayLogs));
-        Assert.NotNull(Replies()[logs]["data"]);
+        Assert.All(new[] { logs, todayLogs }, job => Assert.NotEqual("", (string)Replies()[job]["data"]!));
         Assert.Equal(0, Program.ReturnValue);
 
         var reboot = _server.AddJob("acme", JObject.Parse("""{"cmdJob": {"type": "REBOOT"}}"""));

@@ -257,6 +257,8 @@ internal class FileLogWriter : TextWriter
 
         private static void GenerateZipFile(string zipName, FileInfo fileInfo, int maxSize, string file700KbName)
         {
+            // The zip's fixed name is also the one GetLogsContent leaves behind.
+            File.Delete(Path.Combine(Path.GetTempPath(), zipName));
             using (var archive = ZipFile.Open(Path.Combine(Path.GetTempPath(), zipName), ZipArchiveMode.Create))
             {
                 if (fileInfo.Length > maxSize)
