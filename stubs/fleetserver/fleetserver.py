@@ -211,6 +211,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
+        self.send_header("Connection", "close")  # HttpClient would otherwise reuse the closed connection
         self.end_headers()
         self.wfile.write(body)
 
