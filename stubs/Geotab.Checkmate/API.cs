@@ -36,7 +36,7 @@ namespace Geotab.Checkmate
 
         public async Task AuthenticateAsync(CancellationToken ct = default)
         {
-            var result = await Invoke("Authenticate", new JObject
+            var result = await Invoke(_url, "Authenticate", new JObject
             {
                 ["database"] = _database, ["userName"] = _userName, ["password"] = _password
             }, ct);
@@ -50,14 +50,17 @@ namespace Geotab.Checkmate
         {
             var p = parameters == null ? new JObject() : JObject.FromObject(parameters);
             p["credentials"] = new JObject { ["database"] = _database, ["userName"] = _userName, ["sessionId"] = SessionId };
-            var result = await Invoke(method, p, ct);
+            var result = await Invoke(_url, method, p, ct);
             return result.Type == JTokenType.Null ? default : result.ToObject<T>();
         }
 
-        private async Task<JToken> Invoke(string method, JObject parameters, CancellationToken ct)
+        /// <summary>
+        /// One JSON-RPC call to url; MyAdminInvoker makes its calls through it too.
+        /// </summary>
+        internal static async Task<JToken> Invoke(string url, string method, JObject parameters, CancellationToken ct = default)
         {
             var body = new JObject { ["method"] = method, ["params"] = parameters }.ToString(Formatting.None);
-            using var response = await Http.PostAsync(_url, new StringContent(body, System.Text.Encoding.UTF8, "application/json"), ct);
+            using var response = await Http.PostAsync(url, new StringContent(body, System.Text.Encoding.UTF8, "application/json"), ct);
             response.EnsureSuccessStatusCode();
             var answer = JObject.Parse(await response.Content.ReadAsStringAsync(ct));
             if (answer["error"] is JObject error)
