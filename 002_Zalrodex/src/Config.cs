@@ -263,7 +263,7 @@ public class Config(ISqLiteDatabase sqLiteDatabase) : IConfig
         else
         {
             // Same names and defaults as EditUser gives new databases.
-            foreach (var name in string.Join(',', accountForm.Databases).ToLower().Split(','))
+            foreach (var name in string.Join(',', accountForm.Databases).ToLower().Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
                 account.Databases[HttpUtility.HtmlDecode(name)] = new Models.Database
                 {

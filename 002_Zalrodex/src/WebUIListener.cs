@@ -185,7 +185,7 @@ namespace Zalrodex
                             }
                             else
                             {
-                                databases = string.Join(',', account.Databases).ToLower().Split(',');
+                                databases = string.Join(',', account.Databases).ToLower().Split(',', StringSplitOptions.RemoveEmptyEntries);
                             }
 
                             foreach (string t in databases)
@@ -959,6 +959,9 @@ namespace Zalrodex
                             Console.WriteLine("[WebUIListener] NotificationEventsThread _notifications list: " + _notifications);
                         foreach (var pair in _notifications)
                         {
+                            // Taken out before the status is built, so an event arriving meanwhile
+                            // is sent on the next pass.
+                            _notifications.TryRemove(pair.Key, out _);
                             if (_config.WebServiceLogger)
                                 Console.WriteLine("[WebUIListener] NotificationEventsThread notification: " + pair);
                                 
@@ -1006,8 +1009,6 @@ namespace Zalrodex
                                 Console.WriteLine("[WebUIListener] NotificationEventsThread SendAsync exception: " + ex.Message + " " + ex.StackTrace);
                             }
                         }
-
-                        _notifications.Clear();
                     }
                 }
                 catch (Exception ex)

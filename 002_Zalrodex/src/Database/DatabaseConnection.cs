@@ -47,8 +47,7 @@ namespace Zalrodex.Database
             
             DatabaseChangeEvent = databaseChangeEvent;
             
-            // The download folder uses the cleaned database name. The invalid folder below uses
-            // the raw name.
+            // The download folder and the invalid folder below use the cleaned database name.
             var dir = Parser.FilePathClean(_config.DownloadDir + Path.DirectorySeparatorChar + DatabaseHelper.GetValidDatabaseName(database.Name) + Path.DirectorySeparatorChar, true);
             if (!Directory.Exists(dir))
             {
@@ -56,7 +55,7 @@ namespace Zalrodex.Database
                 Console.WriteLine("[" + Name + "] New download folder: " + dir);
             }
 
-            _invalidUploadFolder = Path.Combine(_config.DownloadDir, "invalid", CurrentDatabase.Name);
+            _invalidUploadFolder = Path.Combine(_config.DownloadDir, "invalid", DatabaseHelper.GetValidDatabaseName(CurrentDatabase.Name));
 
             if (!Directory.Exists(_invalidUploadFolder))
             {
@@ -112,6 +111,9 @@ namespace Zalrodex.Database
         public void Start()
         {
             _cts = new CancellationTokenSource();
+            // The workers of an earlier Start set these when they ended.
+            foreach (ManualResetEvent handle in _waitHandles)
+                handle.Reset();
             
             _tConnectionManager = new Thread(DatabaseConnectionThread);
             _tConnectionManager.IsBackground = true;
@@ -151,7 +153,7 @@ namespace Zalrodex.Database
                         _lastApiOverLimitError = Parser.time();
                     else if (fileResult.Status != OPERATION_STATUS.UNKNOWN_ERROR)
                         AnalyzeOperationResponse(fileResult.Status);
-                    return new GeotabClient.DownloadResult {DidDownload = false };
+                    return new GeotabClient.DownloadResult {DidDownload = false, Version = version ?? 0 };
                 }
                 else
                 {
@@ -165,7 +167,7 @@ namespace Zalrodex.Database
             catch (HttpRequestException hEx)
             {
                 Console.WriteLine($"[{Name}] fileRequest HttpRequestException error: {hEx.Message} {hEx.StackTrace}");
-                return new GeotabClient.DownloadResult {DidDownload = false };
+                return new GeotabClient.DownloadResult {DidDownload = false, Version = version ?? 0 };
             }
             catch (AggregateException aEx) 
             {
@@ -185,12 +187,12 @@ namespace Zalrodex.Database
 
                     return ex is HttpRequestException;
                 });
-                return new GeotabClient.DownloadResult {DidDownload = false };
+                return new GeotabClient.DownloadResult {DidDownload = false, Version = version ?? 0 };
             }
             catch (Exception ex) 
             {
                 Console.WriteLine("[" + Name + "] fileRequest Unknown error: " + ex.Message);
-                return new GeotabClient.DownloadResult {DidDownload = false };
+                return new GeotabClient.DownloadResult {DidDownload = false, Version = version ?? 0 };
             }
         }
         
@@ -239,17 +241,17 @@ namespace Zalrodex.Database
         }
         
         /// <summary>
-        /// Only the first byte is compared against two values. A file shorter than four bytes
-        /// leaves the rest of the buffer zeroed.
+        /// Only the first byte is compared against two values, so an empty file is no tachograph
+        /// file. A file shorter than four bytes leaves the rest of the buffer zeroed.
         /// </summary>
         public static bool IsTachoFile(string inputFileName)
         {
             FileStream stream = new FileStream (inputFileName, FileMode.Open, FileAccess.Read);
             byte[] pattern = new byte[4];
-            stream.Read(pattern, 0, 4);
+            var read = stream.Read(pattern, 0, 4);
             stream.Close();
 
-            return pattern[0] == 0 || pattern[0] == 0x76;
+            return read > 0 && (pattern[0] == 0 || pattern[0] == 0x76);
         }
         
         /// <summary>
@@ -511,7 +513,7 @@ namespace Zalrodex.Database
 
             // The status, error and session are copied into the master config entry. updateMaster
             // false skips this and only raises NEW_OPERATION.
-            if (updateMaster && _config.Accounts.ContainsKey(AccountKey))
+            if (updateMaster && _config.Accounts.ContainsKey(AccountKey) && _config.Accounts[AccountKey].Databases.ContainsKey(CurrentDatabase.Name))
             {
                 var newDb = _config.Accounts[AccountKey].Databases[CurrentDatabase.Name];
                 newDb.Status = CurrentDatabase.Status;

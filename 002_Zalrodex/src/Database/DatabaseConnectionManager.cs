@@ -150,7 +150,7 @@ namespace Zalrodex.Database
                     if (_lastDatabasesWithErrorCheck + 3600 < now)
                     {
                         CheckDatabasesWithError();
-                        _lastConsoleVerification = now;
+                        _lastDatabasesWithErrorCheck = now;
                     }
 
                     // UI logging stays on for at most an hour: the timestamp follows the clock

@@ -56,7 +56,7 @@ public sealed class SqLiteDatabase : ISqLiteDatabase
 
     ~SqLiteDatabase()
     {
-        Connection.Close();
+        _connection?.Close();
     }
 
     public int GetUserVersion()

@@ -75,8 +75,7 @@ internal class FileLogWriter : TextWriter
 
     public override void Write(string value)
     {
-        // Drops null, a bare newline, and a value equal to the last one written. Note that
-        // _previousValue holds the stamped line, timestamp and newline included.
+        // Drops null, a bare newline, and a value equal to the last one written.
         if (value == null || value == _previousValue || value == Environment.NewLine)
         {
             return;
@@ -110,6 +109,7 @@ internal class FileLogWriter : TextWriter
             }
 
             var now = DateTime.UtcNow;
+            var unstamped = value;
 
             value = $"[{now:yyyy-MM-dd HH:mm:ss}] {value}{Environment.NewLine}";
 
@@ -135,7 +135,7 @@ internal class FileLogWriter : TextWriter
                 fs.Write(encodedText, 0, encodedText.Length);
             }
 
-            _previousValue = value;
+            _previousValue = unstamped;
         }
         catch (Exception ex)
         {
@@ -248,10 +248,10 @@ internal class FileLogWriter : TextWriter
 
                 return zipStringBase64;
             }
-            catch
+            catch (Exception e)
             {
-                // On failure the result is the base64 of an empty string, which is itself empty.
-                return Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Empty));
+                // A failure is answered as an error, like the other errors here.
+                return "Error: " + e.Message;
             }
         }
 
@@ -270,7 +270,16 @@ internal class FileLogWriter : TextWriter
                 }
                 else
                 {
-                    archive.CreateEntryFromFile(fileInfo.FullName, fileInfo.Name, CompressionLevel.SmallestSize);
+                    // The static lock keeps the writer out while today's file is read.
+                    Lock.EnterReadLock();
+                    try
+                    {
+                        archive.CreateEntryFromFile(fileInfo.FullName, fileInfo.Name, CompressionLevel.SmallestSize);
+                    }
+                    finally
+                    {
+                        Lock.ExitReadLock();
+                    }
                 }
             }
         }
@@ -282,7 +291,8 @@ internal class FileLogWriter : TextWriter
         private static void GenerateTxtFile(FileInfo f, string file700KbName, int maxSize)
         {
             Console.WriteLine($@"Warning: Log file {f.Name} size is too large: {f.Length}.");
-            using (var sr = new FileStream(f.FullName, FileMode.Open, FileAccess.Read))
+            // Shared for writing, as the log writer may append to this file meanwhile.
+            using (var sr = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sw = new FileStream(Path.Combine(Path.GetTempPath(), file700KbName), FileMode.Create, FileAccess.Write))
             {
                 var buf = new byte[maxSize];
@@ -305,7 +315,6 @@ internal class FileLogWriter : TextWriter
         /// </summary>
         public static string GetLogsContent(DateTime fromDate, DateTime toDate)
         {
-            var nameFile = "";
             var maxSize = 716800;
             if (fromDate.CompareTo(toDate) > 0)
             {
@@ -352,11 +361,20 @@ internal class FileLogWriter : TextWriter
                             // Each stored day zip holds one entry, so only the first entry is
                             // copied.
                             using var entryStreamToCreate = archive.CreateEntry(archiveRead.Entries[0].Name).Open();
-                            archiveRead.Entries[0].Open().CopyTo(entryStreamToCreate);
+                            using var entryStreamToRead = archiveRead.Entries[0].Open();
+                            entryStreamToRead.CopyTo(entryStreamToCreate);
                         }
                         else if (fileReference.Extension == ".txt")
                         {
-                            archive.CreateEntryFromFile(fileReference.FullName, fileReference.Name);
+                            Lock.EnterReadLock();
+                            try
+                            {
+                                archive.CreateEntryFromFile(fileReference.FullName, fileReference.Name);
+                            }
+                            finally
+                            {
+                                Lock.ExitReadLock();
+                            }
                         }
 
                         // The check runs after each file is added, so a single large file can
@@ -380,10 +398,9 @@ internal class FileLogWriter : TextWriter
                 return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "logs.zip")));
 
             }
-            catch
+            catch (Exception e)
             {
-                // nameFile is always empty here, so errors return an empty string.
-                return Convert.ToBase64String(Encoding.UTF8.GetBytes(nameFile));
+                return "Error: " + e.Message;
             }
         }
 

@@ -499,7 +499,7 @@ namespace Zalrodex.Readers
         private PROTOCOL _cardProtocol = PROTOCOL.T1;
         private PROTOCOL _dtcoProtocol = PROTOCOL.T0;
 
-        private byte[] _t0T1Buffer = new byte[256];
+        private byte[] _t0T1Buffer = new byte[258];
         private uint _T0T1Len = 0;
 
         // Card
@@ -630,8 +630,8 @@ namespace Zalrodex.Readers
 
                 // The full T=1 answer is kept and replaced by a T=0 style "61 xx". The coordinator
                 // then sends GET RESPONSE, which is served from this buffer. xx is the stored
-                // length minus the two status bytes, so a stored 130-byte answer becomes 61 80.
-                // answer[1] is a byte, so only stored lengths up to 257 round-trip.
+                // length minus the two status bytes, so a stored 130-byte answer becomes 61 80, and
+                // a stored 258-byte answer becomes 61 00, which stands for 256.
                 Array.Copy(answer, 0, this._t0T1Buffer, 0, lenMax);
                 this._T0T1Len = lenMax;
 
@@ -648,7 +648,10 @@ namespace Zalrodex.Readers
                 // The coordinator sent a trailing Le that a T=0 card does not take, so the last
                 // byte is dropped.
                 Console.WriteLine("["+card+"][APDU] Modified T1->T0 transmit cmd " + HexToString(command, len - 1));
-                ICard.Transmit(command, len - 1, answer, ref lenMax);
+                if (!ICard.Transmit(command, len - 1, answer, ref lenMax))
+                {
+                    return false;
+                }
                 Console.WriteLine("["+card+"][APDU] Modified T1->T0 response " + HexToString(answer, lenMax));
                 // Any answer longer than the status words already holds data and is returned as
                 // is.
@@ -733,11 +736,14 @@ namespace Zalrodex.Readers
                                 source = _source,
                                 status = TachographCompanyCardStatus.InUse.ToString()
                             }));
-                        foreach (DatabaseConnection dbcToAlert in _connections.Where(dbcToAlert => { return DatabaseUsingCompanyCard != dbcToAlert.CurrentDatabase.Name; }))
-                        { 
-                            Console.WriteLine($"[{CardId("company")}_{dbcToAlert.CurrentDatabase.Name}] Sending Change (Busy) to coordinator({TachographCompanyCardStatus.InUse.ToString()})");
-                            _config.EnqueueMessage(status, dbcToAlert.CurrentDatabase.Name);
-                        }                        
+                        lock (_connectionsLock)
+                        {
+                            foreach (DatabaseConnection dbcToAlert in _connections.Where(dbcToAlert => { return DatabaseUsingCompanyCard != dbcToAlert.CurrentDatabase.Name; }))
+                            { 
+                                Console.WriteLine($"[{CardId("company")}_{dbcToAlert.CurrentDatabase.Name}] Sending Change (Busy) to coordinator({TachographCompanyCardStatus.InUse.ToString()})");
+                                _config.EnqueueMessage(status, dbcToAlert.CurrentDatabase.Name);
+                            }
+                        }
                     }
                     byte[] receiveBuffer = new byte[1024];
                     uint receiveLen = (uint)receiveBuffer.Length;
@@ -820,10 +826,13 @@ namespace Zalrodex.Readers
 
             // A database is notified only if it is still known to the connection manager and
             // passes IsConnectionOk. The holder itself is excluded.
-            foreach(DatabaseConnection dbcToAlert in _connections.Where(dbc2 => _dcm.DatabasesConnections.ContainsKey(dbc2.Key) && IsConnectionOk(dbc2)).Where(dbc2 => { return DatabaseUsingCompanyCard != dbc2.CurrentDatabase.Name; }))
+            lock (_connectionsLock)
             {
-                Console.WriteLine($"{CardId("company")}_{dbcToAlert.CurrentDatabase.Name}] Enqueued Change (Available by release) to coordinator({TachographCompanyCardStatus.Available.ToString()})");
-                _config.EnqueueMessage(status, dbcToAlert.CurrentDatabase.Name);
+                foreach(DatabaseConnection dbcToAlert in _connections.Where(dbc2 => _dcm.DatabasesConnections.ContainsKey(dbc2.Key) && IsConnectionOk(dbc2)).Where(dbc2 => { return DatabaseUsingCompanyCard != dbc2.CurrentDatabase.Name; }))
+                {
+                    Console.WriteLine($"{CardId("company")}_{dbcToAlert.CurrentDatabase.Name}] Enqueued Change (Available by release) to coordinator({TachographCompanyCardStatus.Available.ToString()})");
+                    _config.EnqueueMessage(status, dbcToAlert.CurrentDatabase.Name);
+                }
             }
 
             // The busy state is cleared after the messages are queued, so a failure while
@@ -1124,19 +1133,26 @@ namespace Zalrodex.Readers
             if (Gen == CardGen.G1)
             {
                 // G1 identity is taken from the first connection's server. If no record with a
-                // validity date exists, the card keeps empty fields, and
+                // validity date exists, or the lookup fails, the card keeps empty fields, and
                 // FetchG1CardInformationTask keeps retrying.
-                var card = _connections[0].CurrentGeotabClient.GetCard(ExtendedSerialNumber).Result;
-                if (card != null && card.Validity != null)
+                try
                 {
-                    CardValidity = (uint)(card.Validity.GetValueOrDefault().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
-                    CardNumber = card.CardNumber;
-                    CardHolder = card.CompanyName;
-                    CardAutority = card.CardAuthority;
-                    CardExpiration = (uint)(card.Expiry.GetValueOrDefault().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
-                    CardCompanyAddress = card.Address;
-                    _expirationDate = card.Expiry.GetValueOrDefault();
-                    _validFromDate = card.Validity.GetValueOrDefault();
+                    var card = _connections[0].CurrentGeotabClient.GetCard(ExtendedSerialNumber).Result;
+                    if (card != null && card.Validity != null)
+                    {
+                        CardValidity = (uint)(card.Validity.GetValueOrDefault().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+                        CardNumber = card.CardNumber;
+                        CardHolder = card.CompanyName;
+                        CardAutority = card.CardAuthority;
+                        CardExpiration = (uint)(card.Expiry.GetValueOrDefault().Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
+                        CardCompanyAddress = card.Address;
+                        _expirationDate = card.Expiry.GetValueOrDefault();
+                        _validFromDate = card.Validity.GetValueOrDefault();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("["+CardId("company")+"] FAILED to fetch G1 card information" + ex.Message + ex.StackTrace);
                 }
                 NotifyChange(CARD_EVENT.READ_CARD_INFO);
             }
@@ -1176,6 +1192,9 @@ namespace Zalrodex.Readers
             }
             // Lets the CONNECT messages go out before periodic UPDATEs start.
             ct.WaitHandle.WaitOne(10000);            
+            // The previous session's tasks set these handles when they ended.
+            foreach (ManualResetEvent handle in _waitHandles)
+                handle.Reset();
             new Thread(SendUpdateToCoordinatorTask).Start(ct);
             new Thread(CheckCardUsageTimeoutTask).Start(ct);
             if (Gen == CardGen.G1)
@@ -1756,7 +1775,7 @@ namespace Zalrodex.Readers
         {
             var countryList = new string[] {"---", "A__","AL_","AND","ARM","AZ_","B__","BG_","BIH","BY_",
 "CH_","CY_","CZ_","D__","DK_","E__","EST","F__","FIN","FL_","FR_","UK_","GE_","GR_","H__","HR_",
-"I__","IRL","IS_","KZ_","L__","LT_","LV_","M__","MC_","MD_","MK_","N__","N__","NL_","P__","PL_",
+"I__","IRL","IS_","KZ_","L__","LT_","LV_","M__","MC_","MD_","MK_","N__","NL_","P__","PL_",
 "RO_","RSM","RUS","S__","SK_","SLO","TM_","TR_","UA_","V__","YU_","UNK", "UNK","UNK","UNK","UNK",
 "UNK","UNK", "UNK","UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
 "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
@@ -1770,6 +1789,8 @@ namespace Zalrodex.Readers
 "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
 "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
 "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
+"UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK",
+"UNK", "UNK", "UNK", "UNK",
 "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "UNK", "EC_", "EUR", "WLD"};
 
             Console.WriteLine("["+header+"] Beging card download...");
@@ -1793,7 +1814,7 @@ namespace Zalrodex.Readers
 
             String sFileName = Path.GetTempFileName();
             Console.WriteLine("["+header+"] Temp name " + sFileName);
-            var pFile = new FileStream(sFileName, FileMode.OpenOrCreate);
+            using var pFile = new FileStream(sFileName, FileMode.OpenOrCreate);
 
             int nationIndex = 0;
 
@@ -1829,7 +1850,7 @@ namespace Zalrodex.Readers
                         var t0 = DateTime.UtcNow;
                         // The same time is written again at the end of the download, so both
                         // sections record it.
-                        var t = (uint)(t0 - new DateTime(1970, 1, 1).ToLocalTime()).TotalSeconds;
+                        var t = (uint)(t0 - new DateTime(1970, 1, 1)).TotalSeconds;
                         TacoUpdateBinary(ICard, 0x050E, 4, tacoGetInt32((int)t));
 
                         cmdSelectAPP[0] = 0xff;
@@ -1986,7 +2007,7 @@ namespace Zalrodex.Readers
             pFile.Close();
 
             var t00 = DateTime.UtcNow;
-            var tt = (uint)(t00 - new DateTime(1970, 1, 1).ToLocalTime()).TotalSeconds;
+            var tt = (uint)(t00 - new DateTime(1970, 1, 1)).TotalSeconds;
             TacoUpdateBinary(ICard, 0x050E, 4, tacoGetInt32((int)tt));
 
             // The name is C_<card number>_<country>_yyyyMMdd_HHmm.TGD, using UTC. nationIndex is

@@ -230,6 +230,9 @@ internal class ReaderListener : IReaderListener
 
                 lock (_config.ReadersLock)
                 {
+                    // Stop cancels under this lock: a pass that was waiting or listing adds nothing.
+                    if (cancellationToken.IsCancellationRequested)
+                        break;
                     foreach (var newReader in newReaders)
                     {
                         if (!_config.Readers.ContainsKey(newReader))
@@ -258,6 +261,8 @@ internal class ReaderListener : IReaderListener
 
                         lock (_config.ReadersLock)
                         {
+                            if (cancellationToken.IsCancellationRequested)
+                                break;
                             foreach (var newReader in newReadersLisle)
                             {
                                 if (!_config.Readers.ContainsKey(newReader))
@@ -286,32 +291,35 @@ internal class ReaderListener : IReaderListener
                 // Remove Lector if it's not connected anymore
                 var destroyQueue = new ArrayList();
 
-                foreach (var reader in _config.Readers.Keys)
+                lock (_config.ReadersLock)
                 {
-                    // The flag covers both the PCSC list and the rack list. A reader is kept if
-                    // its name appears in either.
-                    var foundInPcsc = false;
-                    foreach (var rcsReader in newReaders)
+                    foreach (var reader in _config.Readers.Keys)
                     {
-                        if (rcsReader == reader)
+                        // The flag covers both the PCSC list and the rack list. A reader is kept if
+                        // its name appears in either.
+                        var foundInPcsc = false;
+                        foreach (var rcsReader in newReaders)
                         {
-                            foundInPcsc = true;
-                            break;
+                            if (rcsReader == reader)
+                            {
+                                foundInPcsc = true;
+                                break;
+                            }
                         }
-                    }
 
-                    foreach (var rcsReader in newReadersLisle)
-                    {
-                        if (rcsReader == reader)
+                        foreach (var rcsReader in newReadersLisle)
                         {
-                            foundInPcsc = true;
-                            break;
+                            if (rcsReader == reader)
+                            {
+                                foundInPcsc = true;
+                                break;
+                            }
                         }
-                    }
 
-                    if (!foundInPcsc)
-                    {
-                        destroyQueue.Add(reader);
+                        if (!foundInPcsc)
+                        {
+                            destroyQueue.Add(reader);
+                        }
                     }
                 }
 

@@ -44,7 +44,7 @@ namespace Zalrodex.Readers
                 {
                     const string serviceName = "SCardSvr";
 
-                    ServiceController service = new ServiceController(serviceName);
+                    using ServiceController service = new ServiceController(serviceName);
 
                     // Obtener el estado del servicio
                     try
@@ -83,7 +83,7 @@ namespace Zalrodex.Readers
                     try
                     {
                         // Configura el proceso para ejecutar el comando systemctl
-                        Process process = new Process()
+                        using Process process = new Process()
                         {
                             StartInfo = new ProcessStartInfo
                             {

@@ -84,7 +84,7 @@ namespace Zalrodex.Util
                 case "26":
                     return "NL";
                 case "24":
-                    return "NK";
+                    return "MK";
                 case "25":
                     return "N";
                 case "28":

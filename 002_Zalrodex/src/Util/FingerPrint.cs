@@ -174,7 +174,7 @@ namespace Zalrodex.Util
             else
             {
                 // Running on Linux, use cpuinfo instead
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = "cat";
                 p.StartInfo.Arguments = "/proc/cpuinfo";
                 p.StartInfo.RedirectStandardOutput = true;
@@ -199,7 +199,7 @@ namespace Zalrodex.Util
             string systemid;
             if (Program.IsLinux() == true)
             {
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = "dmidecode"; // -s system-uuid (needs root)
                 p.StartInfo.Arguments = "-s system-uuid";
                 p.StartInfo.RedirectStandardOutput = true;
@@ -276,7 +276,7 @@ namespace Zalrodex.Util
             }
             else
             {
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = "dmidecode"; //-s baseboard-serial-number (needs root)
                 p.StartInfo.Arguments = "-s baseboard-serial-number";
                 p.StartInfo.RedirectStandardOutput = true;

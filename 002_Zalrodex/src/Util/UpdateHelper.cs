@@ -51,9 +51,10 @@ namespace Zalrodex.Util
             return zipFileContent;
         }
 
-        private static void ProcessUpgradeFile(byte[] zipdata, string currentZipHash, string version)
+        private static bool ProcessUpgradeFile(byte[] zipdata, string currentZipHash, string version)
         {
             string currentAppPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "..");
+            string tmpFile = null;
 
             Console.WriteLine("[UpdateHelper] Service upgrade path: " + currentAppPath);
 
@@ -64,7 +65,7 @@ namespace Zalrodex.Util
                     var appStart = AppStartConfig.Load(Path.Combine(currentAppPath, "loader.xml"));
 
                     //Create a temporary file to store the archive
-                    string tmpFile = Path.GetTempFileName();
+                    tmpFile = Path.GetTempFileName();
 
                     //Write the archive as a tmp file
                     Parser.ByteArrayToFile(tmpFile, zipdata);
@@ -107,6 +108,7 @@ namespace Zalrodex.Util
 
                 Console.WriteLine("[UpdateHelper] Service upgrade ok, terminating ");
                 Program.ReturnValue = 2;
+                return true;
             }
             catch (DirectoryNotFoundException ex)
             {
@@ -116,7 +118,12 @@ namespace Zalrodex.Util
             {
                 Console.WriteLine("[UpdateHelper] Upgrade failure: " + ex.Message + ex.StackTrace);
             }
-
+            finally
+            {
+                if (tmpFile != null)
+                    File.Delete(tmpFile);
+            }
+            return false;
         }
 
         public struct Updates
@@ -188,8 +195,7 @@ namespace Zalrodex.Util
                     }
                     else if (result < 0)  // Current version is older than the released version, download file and process it
                     {
-                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
-                        return true;
+                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
                     }
                     else // Current version is newer than the released version, perform db rollback
                     {
@@ -197,8 +203,7 @@ namespace Zalrodex.Util
                         databaseVersionChecker.PerformRollback(remoteVersion, sqLiteDatabase);
                         
                         // Download the upgrade version and process it
-                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
-                        return true;
+                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
                     }
                 }
                 catch (Exception ex)
@@ -261,8 +266,7 @@ namespace Zalrodex.Util
 
                     if (result < 0)  // Current version is older than the released version, download file and process it
                     {
-                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
-                        return 2;
+                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS) ? 2 : 0;
                     }
                     else if (result > 0) // Current version is newer than the released version (e.g. Beta releases on updates.json), roll back DB to match the target version and upgrade release file
                     {
@@ -270,8 +274,7 @@ namespace Zalrodex.Util
                         databaseVersionChecker.PerformRollback(remoteVersion, sqLiteDatabase);
 
                         // Download the upgrade version and process it
-                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
-                        return 2;
+                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS) ? 2 : 0;
                     }
 
                     // If both versions are equal, just continue
@@ -312,7 +315,7 @@ namespace Zalrodex.Util
 
             return false;
         }
-        private static void DownloadAndProcessUpgradeFile(RestClient client, string version, string url, string hashZ, string  hashS)
+        private static bool DownloadAndProcessUpgradeFile(RestClient client, string version, string url, string hashZ, string  hashS)
         {
             // Check if this version exists in the standard folder
             Console.WriteLine("[UpdateHelper] DownloadAndProcessUpgradeFile Service upgrade to version "+version);
@@ -320,7 +323,7 @@ namespace Zalrodex.Util
             {
                 byte[] zipArchive = DownloadNewVersion(client, url);
 
-                ProcessUpgradeFile(zipArchive, hashZ, version);
+                return ProcessUpgradeFile(zipArchive, hashZ, version);
             }
             else // upgrade the loader xml only 
             {
@@ -331,6 +334,7 @@ namespace Zalrodex.Util
 
                 Console.WriteLine("[UpdateHelper] Service upgrade ok, terminating ");
                 Program.ReturnValue = 2;
+                return true;
             }
         }
     }

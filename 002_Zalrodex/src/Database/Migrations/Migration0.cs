@@ -53,7 +53,7 @@ public class Migration0(IConfig config, ISqLiteDatabase sqLiteDatabase) : IMigra
                 ? Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System))
                 : "/usr/share/tachograph-rcs";
 
-            var insertCmd = new SqliteCommand(@"INSERT INTO ServiceConfiguration (
+            using var insertCmd = new SqliteCommand(@"INSERT INTO ServiceConfiguration (
                         Accounts,
                         UpdatesServerUrl,
                         DownloadDir,
@@ -121,7 +121,8 @@ public class Migration0(IConfig config, ISqLiteDatabase sqLiteDatabase) : IMigra
 
             // Version stamping comes last, so a failure in any earlier step leaves user_version
             // unchanged.
-            new SqliteCommand("PRAGMA user_version = 1", _sqLiteDatabase.Connection).ExecuteNonQuery();
+            using var versionCmd = new SqliteCommand("PRAGMA user_version = 1", _sqLiteDatabase.Connection);
+            versionCmd.ExecuteNonQuery();
         }
         catch (Exception ex)
         {

@@ -1,5 +1,6 @@
 using Zalrodex.Readers.PCSC;
 using System.IO.Ports;
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Channels;
@@ -15,7 +16,8 @@ public class LisleMux
     /*** Interal variables ***/
     private LisleFSM FSM = new LisleFSM();
 
-    private Queue<LislePacket> rxQueue = new Queue<LislePacket>();
+    // Filled by the reader thread while a transfer drains it.
+    private ConcurrentQueue<LislePacket> rxQueue = new ConcurrentQueue<LislePacket>();
     Thread readerThread;
 
     Mutex WriteMutex = new Mutex();
@@ -71,9 +73,8 @@ public class LisleMux
             // instructions are dequeued and dropped.
             for (int i = 0; i < 700; i++)
             {
-                if (rxQueue.Count > 0)
+                if (rxQueue.TryDequeue(out var rxTemp))
                 {
-                    var rxTemp = rxQueue.Dequeue();
                     Console.WriteLine("[LISLEMUX " + port + "] Dequeued " + rxTemp.InstructionCode.ToString());
                     if (rxTemp.channel == txPpacket.channel)
                     {

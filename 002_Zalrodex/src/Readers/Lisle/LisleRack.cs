@@ -172,10 +172,11 @@ namespace Zalrodex.Readers.Lisle
                         }
                     } else {
                         // WINDOWS 
-                        ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'FTDIBUS\\\\VID_0403+PID_6015%'");
+                        using ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE 'FTDIBUS\\\\VID_0403+PID_6015%'");
                         try
                         {
-                            foreach (ManagementObject obj in search.Get())
+                            using var found = search.Get();
+                            foreach (ManagementObject obj in found)
                             {
                                 string value = obj["Caption"].ToString();
                                 // The COM port name is taken from the last parentheses in the

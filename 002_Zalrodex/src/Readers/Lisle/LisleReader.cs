@@ -115,7 +115,7 @@ namespace Zalrodex.Readers.Lisle
                 _continueToken = new System.Threading.CancellationTokenSource();
                 t_cardDetection = new System.Threading.Thread(RunCardDetection);
                 t_cardDetection.IsBackground = true;
-                t_cardDetection.Start(readerName);
+                t_cardDetection.Start(_continueToken.Token);
             }
         }
         public void StopCardEvents()
@@ -124,8 +124,8 @@ namespace Zalrodex.Readers.Lisle
             if (t_cardDetection != null)
             {
                 _continueToken.Cancel();
-                // The thread ends on its own after the token is seen, which can take up to one 500
-                // ms wait, so a quick restart may briefly run two loops.
+                // The thread ends on its own once it sees the token it was started with; a quick
+                // restart gives the new thread a new token.
                 t_cardDetection = null;
             }
         }
@@ -193,9 +193,11 @@ namespace Zalrodex.Readers.Lisle
             sendBuffer[1] = Ins;
             sendBuffer[2] = P1;
             sendBuffer[3] = P2;
-            // The result is ignored; if the transfer fails, recvLen keeps 512 and the response
-            // holds the untouched zero-filled buffer.
-            Transmit(sendBuffer, (uint)sendBuffer.Length, recvbuffer, ref recvLen);
+            // A failed transfer returns null, as PCSCReader does.
+            if (!Transmit(sendBuffer, (uint)sendBuffer.Length, recvbuffer, ref recvLen))
+            {
+                return null;
+            }
 
             byte[] receiveData = new byte[recvLen];
             for (int i = 0; i < recvLen; i++)
@@ -220,8 +222,9 @@ namespace Zalrodex.Readers.Lisle
         /// Compares each poll with the previous one so that events fire only on a change. Starting
         /// from false means a card already present raises CardInserted once.
         /// </summary>
-        protected void RunCardDetection(object Reader)
+        protected void RunCardDetection(object continueToken)
         {
+            var token = (System.Threading.CancellationToken)continueToken;
             try {
 
                 // read firmware once, then check for card presence
@@ -244,8 +247,8 @@ namespace Zalrodex.Readers.Lisle
                     _cardPresent = _cardPresentUpdate;
                     // Waiting on the token handle lets StopCardEvents end the 500 ms pause at
                     // once.
-                    _continueToken.Token.WaitHandle.WaitOne(500);
-                } while (!_continueToken.IsCancellationRequested);
+                    token.WaitHandle.WaitOne(500);
+                } while (!token.IsCancellationRequested);
 
             } catch (System.Threading.ThreadAbortException) { 
                 Console.WriteLine("[LISLE " + serial + "] Terminated");

@@ -58,6 +58,7 @@ internal class PCSCReader : ISmartCard
     {
         Disconnect(DISCONNECT.Unpower);
         StopCardEvents();
+        _readersContext?.Dispose();
     }
 
     /// <summary>
@@ -136,8 +137,9 @@ internal class PCSCReader : ISmartCard
 
     public void StopCardEvents()
     {
-        _monitor.Cancel();
-        _monitor.Dispose();
+        // Nothing to stop when the card events were never started.
+        _monitor?.Cancel();
+        _monitor?.Dispose();
     }
 
     /// <summary>
@@ -197,9 +199,9 @@ internal class PCSCReader : ISmartCard
                 shareMode,
                 preferredProtocols,
                 disposition);
-            // The requested protocols are stored as the current protocol, and Transmit picks its
-            // PCI from this value. If there is no connection, the call fails and returns false.
-            _currentProtocol = preferredProtocols;
+            // The negotiated protocol is stored, and Transmit picks its PCI from this value. If
+            // there is no connection, the call fails and returns false.
+            _currentProtocol = _cardConnection.Protocol;
             return true;
         }
         catch (Exception e)
@@ -245,13 +247,16 @@ internal class PCSCReader : ISmartCard
             else
             {
                 Console.WriteLine($"{_logName} Disconnect exception {e.Message}{e.StackTrace}");
-                throw new PCSCException(SCardError.WriteTooMany);
+                throw;
             }
         }
         catch (Exception e)
         {
             Console.WriteLine($"{_logName} Disconnect exception {e.Message}{e.StackTrace}");
-            throw new PCSCException(SCardError.WriteTooMany);
+            _cardConnection?.Dispose();
+            _cardConnection = null;
+            _pci = IntPtr.Zero;
+            throw;
         }
     }
 
