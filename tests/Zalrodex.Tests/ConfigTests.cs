@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -168,6 +169,19 @@ public class ConfigTests
             Assert.Equal(7, c.DownloadSize);
         }
         Cleanup(sqlite);
+    }
+
+    [Fact]
+    public void ASettingsStoreCollectedUnusedOpensNoDatabase()
+    {
+        Drop();
+        File.Delete(ConfigDb);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(File.Exists(ConfigDb));
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Drop() => _ = new SqLiteDatabase();
     }
 
     [Fact]

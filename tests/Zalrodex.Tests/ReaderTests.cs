@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Xunit;
 using Zalrodex.Database;
 using Zalrodex.Interfaces;
@@ -42,8 +43,24 @@ public sealed class ReaderTests : IDisposable
     [Fact]
     public void DriverCardIsReadWaitsUnassignedAndIsDownloadedToTheAssignedDatabase()
     {
+        // A machine whose time zone is not UTC.
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            DownloadsADriverCard();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
+
+    private void DownloadsADriverCard()
+    {
         var reader = Start(null, "--type", "driver", "--gen", "2", "--number", "DF00000123456001", "--holder", "Muster",
-            "--first-names", "Anna", "--nation", "0D", "--expiry", "2029-01-01", "--counts", "12,24,13776,84,112,252,56,84");
+            "--first-names", "Anna", "--nation", "26", "--expiry", "2029-01-01", "--counts", "12,24,13776,84,112,252,56,84");
         var db = AddDatabase("db1");
         WaitFor(() => reader.Status == (int)CardState.CARD_PROCESSING_JOBS);
         Assert.Equal(Reader.CardType.CARD_TACHO_DRIVER, reader.Card);
@@ -51,7 +68,7 @@ public sealed class ReaderTests : IDisposable
         Assert.Equal("3B8A8131FE45544143484F2D47322D44E1", reader.Atr);
         Assert.Equal("Anna, Muster", reader.CardHolder);
         Assert.Equal("DF00000123456001", reader.CardNumber);
-        Assert.Equal("D", reader.CardNation);
+        Assert.Equal("NL", reader.CardNation);
         Assert.Equal(1861920000u, reader.CardExpiration);
         Assert.Equal(0u, reader.LastDownload);
 
@@ -62,10 +79,10 @@ public sealed class ReaderTests : IDisposable
         Assert.Equal("db1", reader.AssignedDatabases);
         WaitFor(() => reader.Completion == 100, 120);
         var file = Assert.Single(Directory.GetFiles(Path.Combine(_dir, "db1")));
-        Assert.Matches(@"^C_DF00000123456001_D___\d{8}_\d{4}\.TGD$", Path.GetFileName(file));
+        Assert.Matches(@"^C_DF00000123456001_NL__\d{8}_\d{4}\.TGD$", Path.GetFileName(file));
 
         // EF lengths from EF 0501's counts: first generation section (type 0), second (type 2).
-        var records = Records(file);
+        var records = Records(file).ToDictionary(r => r.Key, r => r.Value.Length);
         Assert.Equal(144 * 12, records[(0x0502, 0)]);
         Assert.Equal(48 * 24, records[(0x0503, 0)]);
         Assert.Equal(4 + 13776, records[(0x0504, 0)]);
@@ -93,6 +110,10 @@ public sealed class ReaderTests : IDisposable
         WaitFor(() => reader.Completion == 100 || reader.Status == (int)CardState.CARD_ERROR, 120);
         Assert.Equal(100, reader.Completion);
         Assert.NotEqual((int)CardState.CARD_ERROR, reader.Status);
+        // The first download wrote its time (seconds since 1970 UTC) to EF 050E, which this one read.
+        var latest = new DirectoryInfo(Path.Combine(_dir, "db1")).GetFiles().MaxBy(f => f.LastWriteTimeUtc)!;
+        var written = Reader.tacoGetInt32(Records(latest.FullName)[(0x050E, 0)], 0);
+        Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - written, 0, 300);
     }
 
     [Fact]
@@ -165,6 +186,24 @@ public sealed class ReaderTests : IDisposable
     }
 
     [Fact]
+    public void ThePcscReaderKeepsTheNegotiatedProtocolAndIsCollectedWithoutCardEvents()
+    {
+        var reader = Start(null, "--type", "other");
+        WaitFor(() => reader.Card == Reader.CardType.CARD_UNKNOWN);
+        // Both protocols allowed: the one the card negotiated is kept for Transmit.
+        Assert.True(reader.ICard.Reconnect(SHARE.Exclusive, PROTOCOL.T0orT1, DISCONNECT.Leave));
+        Assert.Equal(PROTOCOL.T1, reader.ICard.GetProtocol());
+
+        // A reader whose card events never started is collected without ending the process.
+        Drop();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void Drop() => _ = new PCSCReader(VirtualReader);
+    }
+
+    [Fact]
     public void ANonTachographCardIsUnknown()
     {
         var reader = Start(null, "--type", "other");
@@ -216,15 +255,15 @@ public sealed class ReaderTests : IDisposable
         return connection;
     }
 
-    /// <summary>The download file's records: (EF, type) to length; each record is EF (2), type (1), length (2), data.</summary>
-    private static Dictionary<(int, int), int> Records(string file)
+    /// <summary>The download file's records: (EF, type) to data; each record is EF (2), type (1), length (2), data.</summary>
+    private static Dictionary<(int, int), byte[]> Records(string file)
     {
         var bytes = File.ReadAllBytes(file);
-        var records = new Dictionary<(int, int), int>();
+        var records = new Dictionary<(int, int), byte[]>();
         for (var i = 0; i < bytes.Length;)
         {
             var length = (bytes[i + 3] << 8) | bytes[i + 4];
-            records[((bytes[i] << 8) | bytes[i + 1], bytes[i + 2])] = length;
+            records[((bytes[i] << 8) | bytes[i + 1], bytes[i + 2])] = bytes[(i + 5)..(i + 5 + length)];
             i += 5 + length;
         }
         return records;

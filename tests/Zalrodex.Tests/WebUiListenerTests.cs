@@ -2,9 +2,11 @@ using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalrodex.Interfaces;
+using Zalrodex.Models;
 
 namespace Zalrodex.Tests;
 
@@ -102,6 +104,12 @@ public class WebUiListenerTests
             readerListener.GetType().GetMethod("NotifyChange", BindingFlags.NonPublic | BindingFlags.Instance)!
                 .Invoke(readerListener, [CARD_EVENT.READER_CONNECTED]);
             Assert.Equal("Status", (string?)(await Receive(client))!["name"]);
+
+            // Editing a user down to an empty database list deletes the user.
+            config.AddUserFromAccountForm(new AccountForm { Username = "fleet", Password = "pw", Databases = ["alpha"] });
+            var edit = new AccountForm { Id = config.Accounts.Keys.Single(), Username = "fleet", Password = config.PASSSTR, Databases = [] };
+            await Send(client, JsonConvert.SerializeObject(new { Name = "EditUser", Body = JsonConvert.SerializeObject(edit) }));
+            Wait.For(() => config.Accounts.IsEmpty);
         }
         finally
         {
