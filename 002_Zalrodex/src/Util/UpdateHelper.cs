@@ -202,8 +202,10 @@ namespace Zalrodex.Util
                         // Perform rollback to the latest rollback file matching the release 
                         databaseVersionChecker.PerformRollback(remoteVersion, sqLiteDatabase);
                         
-                        // Download the upgrade version and process it
-                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
+                        // Download the upgrade version and process it. The schema is rolled back already,
+                        // so this run ends even when the download fails; a start migrates it up again.
+                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
+                        return true;
                     }
                 }
                 catch (Exception ex)
@@ -273,8 +275,10 @@ namespace Zalrodex.Util
                         // Perform rollback to the latest rollback file matching the release 
                         databaseVersionChecker.PerformRollback(remoteVersion, sqLiteDatabase);
 
-                        // Download the upgrade version and process it
-                        return DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS) ? 2 : 0;
+                        // Download the upgrade version and process it. The schema is rolled back already,
+                        // so this run ends even when the download fails; a start migrates it up again.
+                        DownloadAndProcessUpgradeFile(client, releaseVersion, update.release.url, update.release.hashZ, update.release.hashS);
+                        return 2;
                     }
 
                     // If both versions are equal, just continue
