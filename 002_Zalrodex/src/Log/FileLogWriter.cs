@@ -270,17 +270,25 @@ internal class FileLogWriter : TextWriter
                 }
                 else
                 {
-                    // The static lock keeps the writer out while today's file is read.
-                    Lock.EnterReadLock();
-                    try
-                    {
-                        archive.CreateEntryFromFile(fileInfo.FullName, fileInfo.Name, CompressionLevel.SmallestSize);
-                    }
-                    finally
-                    {
-                        Lock.ExitReadLock();
-                    }
+                    AddLogEntry(archive, fileInfo, CompressionLevel.SmallestSize);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Adds a log file to the zip under the static lock, which keeps the writer out while the
+        /// file is read.
+        /// </summary>
+        private static void AddLogEntry(ZipArchive archive, FileInfo file, CompressionLevel level)
+        {
+            Lock.EnterReadLock();
+            try
+            {
+                archive.CreateEntryFromFile(file.FullName, file.Name, level);
+            }
+            finally
+            {
+                Lock.ExitReadLock();
             }
         }
 
@@ -366,15 +374,7 @@ internal class FileLogWriter : TextWriter
                         }
                         else if (fileReference.Extension == ".txt")
                         {
-                            Lock.EnterReadLock();
-                            try
-                            {
-                                archive.CreateEntryFromFile(fileReference.FullName, fileReference.Name);
-                            }
-                            finally
-                            {
-                                Lock.ExitReadLock();
-                            }
+                            AddLogEntry(archive, fileReference, CompressionLevel.Optimal);
                         }
 
                         // The check runs after each file is added, so a single large file can
