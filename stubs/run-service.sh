@@ -13,4 +13,4 @@ python3 "$dir/fleetserver/fleetserver.py" --port "$port" --state "${FLEET_STATE:
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 export PATH="$dir/bin:$PATH" MYADMIN_URL="http://127.0.0.1:$port/v2/MyAdminApi.ashx"
-dotnet run --project "$dir/../002_Zalrodex/Zalrodex.csproj"
+dotnet run --project "$dir/../Zalrodex/Zalrodex.csproj"
