@@ -46,7 +46,7 @@ namespace AppStart
         /// <summary>
         /// Writes the configuration back to the file it was loaded from, keeping its other content.
         /// </summary>
-        public void Udpate()
+        public void Update()
         {
             _document.Save(_path);
         }

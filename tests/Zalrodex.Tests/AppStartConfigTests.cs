@@ -14,7 +14,7 @@ public class AppStartConfigTests
         var config = AppStartConfig.Load(path);
         Assert.Equal("srv6.2.0", config.AppVersion);
         config.AppVersion = "srv6.3.0";
-        config.Udpate();
+        config.Update();
 
         Assert.Equal("srv6.3.0", AppStartConfig.Load(path).AppVersion);
         Assert.Contains("<Executable>rcsService.exe</Executable>", File.ReadAllText(path));

@@ -103,7 +103,7 @@ namespace Zalrodex.Util
 
                     //Write configuration file
                     appStart.AppVersion = newAppVersion;
-                    appStart.Udpate();
+                    appStart.Update();
                 }
 
                 Console.WriteLine("[UpdateHelper] Service upgrade ok, terminating ");
@@ -334,7 +334,7 @@ namespace Zalrodex.Util
                 string currentAppPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "..");
                 var appStart = AppStartConfig.Load(Path.Combine(currentAppPath, "loader.xml"));
                 appStart.AppVersion = "srv" + version;
-                appStart.Udpate();
+                appStart.Update();
 
                 Console.WriteLine("[UpdateHelper] Service upgrade ok, terminating ");
                 Program.ReturnValue = 2;
