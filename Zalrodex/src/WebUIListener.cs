@@ -75,7 +75,7 @@ namespace Zalrodex
                 List<ReaderResponse> readers = new List<ReaderResponse>();
                 SortedDictionary<string, Reader> rs = _rl!.GetReaders();
                 
-                status.IsLisleConnected = rs.Values.Any(r => r.ICard.GetType().Name == "LisleReader");
+                status.IsLisleConnected = rs.Values.Any(r => r.SmartCard.GetType().Name == "LisleReader");
 
                 foreach (var key in rs.Keys)
                 {

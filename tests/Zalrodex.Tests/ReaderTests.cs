@@ -191,8 +191,8 @@ public sealed class ReaderTests : IDisposable
         var reader = Start(null, "--type", "other");
         WaitFor(() => reader.Card == Reader.CardType.CARD_UNKNOWN);
         // Both protocols allowed: the one the card negotiated is kept for Transmit.
-        Assert.True(reader.ICard.Reconnect(SHARE.Exclusive, PROTOCOL.T0orT1, DISCONNECT.Leave));
-        Assert.Equal(PROTOCOL.T1, reader.ICard.GetProtocol());
+        Assert.True(reader.SmartCard.Reconnect(SHARE.Exclusive, PROTOCOL.T0orT1, DISCONNECT.Leave));
+        Assert.Equal(PROTOCOL.T1, reader.SmartCard.GetProtocol());
 
         // A reader whose card events never started is collected without ending the process.
         Drop();

@@ -33,7 +33,7 @@ namespace Zalrodex.Readers
         private IDatabaseConnectionManager _dcm = null;
         public int Status = (int)CardState.CARD_NONE;
         public bool IsAssigned = false;
-        public ISmartCard ICard = null;
+        public ISmartCard SmartCard = null;
 
         public string ReaderName = "";
         public string ReaderSerialNo = "";
@@ -74,13 +74,13 @@ namespace Zalrodex.Readers
         {
             this._config = config;
             this._dcm = _dcm;
-            this.ICard = sc;
+            this.SmartCard = sc;
             this.CardChangeEvent = cardChangeEvent;
             this.ReaderName = sc.GetName();
-            this.ReaderSerialNo = this.ICard.GetSerialNumber();
-            this.ICard.OnCardInserted += StartThread;
-            this.ICard.OnCardRemoved += Stop;
-            this.ICard.StartCardEvents();
+            this.ReaderSerialNo = this.SmartCard.GetSerialNumber();
+            this.SmartCard.OnCardInserted += StartThread;
+            this.SmartCard.OnCardRemoved += Stop;
+            this.SmartCard.StartCardEvents();
         }
         #endregion
 
@@ -120,7 +120,7 @@ namespace Zalrodex.Readers
         {
             Stop();
             Console.WriteLine("[READER-" + this.ReaderSerialNo + "] Remove reader " + this.ParsedICC + "!!!");
-            this.ICard.StopCardEvents();
+            this.SmartCard.StopCardEvents();
         }
 
         /// <summary>
@@ -140,16 +140,16 @@ namespace Zalrodex.Readers
         /// </summary>
         private void DetectCard()
         {
-            _atr = HexToString(this.ICard.GetAttribute(SCardAttrValue.ATR_STRING)).Replace(" ", ""); ;
-            this._cardProtocol = this.ICard.GetProtocol();
+            _atr = HexToString(this.SmartCard.GetAttribute(SCardAttrValue.ATR_STRING)).Replace(" ", "");
+            this._cardProtocol = this.SmartCard.GetProtocol();
 
             this.Card = CardType.CARD_LOADING;
             try
             {
                 try
                 {
-                    var version = this.ICard.GetAttribute(SCardAttrValue.VENDOR_IFD_VERSION);
-                    var vendor = this.ICard.GetAttribute(SCardAttrValue.VENDOR_NAME);
+                    var version = this.SmartCard.GetAttribute(SCardAttrValue.VENDOR_IFD_VERSION);
+                    var vendor = this.SmartCard.GetAttribute(SCardAttrValue.VENDOR_NAME);
                     Console.WriteLine("[READER-" + ReaderSerialNo + "] version=" + Reader.getStringASCII(version, 0, version.Length) + " name=" + Reader.getStringASCII(vendor, 0, vendor.Length));
                 }
                 catch (Exception ex)
@@ -159,7 +159,7 @@ namespace Zalrodex.Readers
                 Console.WriteLine("[READER-" + ReaderSerialNo + "] " + this.ReaderName);
                 // Bytes 1–8 of EF 0x0002 form the extended serial number. ParsedICC is that value
                 // as 16 lowercase hex digits, and it is the key matched against AssignedCards.
-                var iccFile = TacoReadEF(this.ICard, 2, 9);
+                var iccFile = TacoReadEF(this.SmartCard, 2, 9);
                 for (int i = 0; i < 8; i++)
                 {
                     this.ExtendedSerialNumber[i] = iccFile[i + 1];
@@ -174,11 +174,11 @@ namespace Zalrodex.Readers
                 byte[] cmdSelectAPP = { 255, 84, 65, 67, 72, 79 };
                 // If the first application does not answer 9000, the card is rejected as
                 // non-tachograph.
-                if (this.ICard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectAPP).Status != 0x9000)
+                if (this.SmartCard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectAPP).Status != 0x9000)
                 {
                     throw new InvalidSCResponseException("Not a tachograph card");
                 }
-                var cardTypeFile = TacoReadEF(this.ICard, 0x0501, 1);
+                var cardTypeFile = TacoReadEF(this.SmartCard, 0x0501, 1);
                 // The first byte of EF 0x0501 gives the card type: 4 is company, 1 is driver, and
                 // anything else is unknown.
                 if (cardTypeFile[0] == 4) //company card
@@ -199,7 +199,7 @@ namespace Zalrodex.Readers
                 byte[] cmdSelectMF = { 255, 83, 77, 82, 68, 84 };
                 // The card counts as G2 only if the second application's select answers with SW1 =
                 // 90.
-                if (this.ICard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectMF).SW1 != 0x90)
+                if (this.SmartCard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectMF).SW1 != 0x90)
                 {
                     this.Gen = CardGen.G1;
                     Console.WriteLine("[READER-" + ReaderSerialNo + "] G1 card detected");
@@ -240,7 +240,7 @@ namespace Zalrodex.Readers
                     int reconnect = 5;
                     // Retries the connection once a second. After the retry budget is spent, the
                     // thread is stopped, and cancellation then ends the wait.
-                    while (!ICard.Connect(SHARE.Exclusive, PROTOCOL.T1) && !ct.IsCancellationRequested)
+                    while (!SmartCard.Connect(SHARE.Exclusive, PROTOCOL.T1) && !ct.IsCancellationRequested)
                     {
                         if (reconnect-- < 0)
                         {
@@ -287,7 +287,7 @@ namespace Zalrodex.Readers
                     finally
                     {
                         Console.WriteLine($"[READER-{ReaderSerialNo}] Card disconnect");
-                        ICard.Disconnect(DISCONNECT.Unpower);
+                        SmartCard.Disconnect(DISCONNECT.Unpower);
                     }
                 }
                 catch (PCSCException ex)
@@ -500,7 +500,7 @@ namespace Zalrodex.Readers
         private PROTOCOL _dtcoProtocol = PROTOCOL.T0;
 
         private byte[] _t0T1Buffer = new byte[258];
-        private uint _T0T1Len = 0;
+        private uint _t0T1Len = 0;
 
         // Card
         public CardType Card = CardType.CARD_NONE;
@@ -595,7 +595,7 @@ namespace Zalrodex.Readers
             if (_cardProtocol == _dtcoProtocol)
             {
                 Console.WriteLine("["+card+"][APDU] No diff transmit cmd " + HexToString(command));
-                return ICard.Transmit(command, len, answer, ref lenMax);
+                return SmartCard.Transmit(command, len, answer, ref lenMax);
             }
             else if ((_dtcoProtocol == PROTOCOL.T0) && (_cardProtocol == PROTOCOL.T1))
             {
@@ -614,9 +614,9 @@ namespace Zalrodex.Readers
                 }
                 len++;
 
-                this._T0T1Len = (uint)this._t0T1Buffer.Length;
+                this._t0T1Len = (uint)this._t0T1Buffer.Length;
 
-                if (!ICard.Transmit(command, len, answer, ref lenMax))
+                if (!SmartCard.Transmit(command, len, answer, ref lenMax))
                 {
                     return false;
                 }
@@ -633,10 +633,10 @@ namespace Zalrodex.Readers
                 // length minus the two status bytes, so a stored 130-byte answer becomes 61 80, and
                 // a stored 258-byte answer becomes 61 00, which stands for 256.
                 Array.Copy(answer, 0, this._t0T1Buffer, 0, lenMax);
-                this._T0T1Len = lenMax;
+                this._t0T1Len = lenMax;
 
                 answer[0] = 0x61;
-                answer[1] = (byte)(this._T0T1Len - 2);
+                answer[1] = (byte)(this._t0T1Len - 2);
                 lenMax = 2;
 
                 Console.WriteLine("["+card+"][APDU] Modified T0 to T1 response " + HexToString(answer, lenMax));
@@ -648,7 +648,7 @@ namespace Zalrodex.Readers
                 // The coordinator sent a trailing Le that a T=0 card does not take, so the last
                 // byte is dropped.
                 Console.WriteLine("["+card+"][APDU] Modified T1->T0 transmit cmd " + HexToString(command, len - 1));
-                if (!ICard.Transmit(command, len - 1, answer, ref lenMax))
+                if (!SmartCard.Transmit(command, len - 1, answer, ref lenMax))
                 {
                     return false;
                 }
@@ -664,7 +664,7 @@ namespace Zalrodex.Readers
                 byte[] cmd = { 0x00, 0xC0, 0x00, 0x00, answer[1] };
                 lenMax = 0xFF;
                 Console.WriteLine("["+card+"][APDU] Modified T1->T0 Get response " + HexToString(cmd));
-                var res = ICard.Transmit(cmd, (uint)cmd.Length, answer, ref lenMax);
+                var res = SmartCard.Transmit(cmd, (uint)cmd.Length, answer, ref lenMax);
                 Console.WriteLine("["+card+"][APDU] Modified T1->T0 Get response " + HexToString(answer, lenMax));
                 return res;
             }
@@ -677,13 +677,13 @@ namespace Zalrodex.Readers
                 if (command[0] == 0x00 && command[1] == 0xC0 && _cardProtocol == PROTOCOL.T1)
                 {
                     Console.WriteLine("["+card+"[APDU] Not transmited " + HexToString(command));
-                    Array.Copy(this._t0T1Buffer, 0, answer, 0, this._T0T1Len);
-                    lenMax = this._T0T1Len;
+                    Array.Copy(this._t0T1Buffer, 0, answer, 0, this._t0T1Len);
+                    lenMax = this._t0T1Len;
                     Console.WriteLine("["+card+"][APDU] Returning stored response " + HexToString(answer, lenMax));
                     return true;
                 }
                 Console.WriteLine("["+card+"][APDU] Normal transmit cmd " + HexToString(command));
-                return ICard.Transmit(command, len, answer, ref lenMax);
+                return SmartCard.Transmit(command, len, answer, ref lenMax);
             }
 
             // Reached only when a bridged command matched no protocol pairing. It reports success
@@ -751,7 +751,7 @@ namespace Zalrodex.Readers
                     // A tag value of 1 forces a cold reconnect before the APDU is sent.
                     if (cmd[0] == 1)
                     {
-                        ICard.Reconnect(SHARE.Exclusive, PROTOCOL.T1, DISCONNECT.Unpower);
+                        SmartCard.Reconnect(SHARE.Exclusive, PROTOCOL.T1, DISCONNECT.Unpower);
                     }
                     var sendCmd = new byte[cmd.Length - 2];
                     for (int i = 2; i < cmd.Length; i++)
@@ -855,7 +855,7 @@ namespace Zalrodex.Readers
             {
                 if (Gen == CardGen.G2)
                 {
-                    var file20c = TacoReadEF(ICard, 0x0520, 139);
+                    var file20c = TacoReadEF(SmartCard, 0x0520, 139);
                     CardNation = CardHelper.GetCardNation(BitConverter.ToString(new byte[] { file20c[0] }));
                     CardNumber = getStringASCII(file20c, 1, 16).TrimEnd();
                     CardAutority = getStringISO(file20c, 17, 36).TrimEnd();
@@ -1234,10 +1234,10 @@ namespace Zalrodex.Readers
         private void DriverCardProcess(CancellationToken ct)
         {
             Console.WriteLine("Driver card!");
-            ICard.Reconnect(SHARE.Exclusive, PROTOCOL.T1, DISCONNECT.Unpower); //Some JavaCards need to reconnect
-            TacoSelectDF(this.ICard, 0x0500);
+            SmartCard.Reconnect(SHARE.Exclusive, PROTOCOL.T1, DISCONNECT.Unpower); //Some JavaCards need to reconnect
+            TacoSelectDF(this.SmartCard, 0x0500);
 
-            var file20c = TacoReadEF(ICard, 0x0520, 143);
+            var file20c = TacoReadEF(SmartCard, 0x0520, 143);
             // The holder is the 36-byte field at offset 101, a comma, then the field at 65. Each
             // field's first byte selects its code page.
             CardHolder = getStringISO(file20c, 101, 36).TrimEnd() + ", " + getStringISO(file20c, 65, 36).TrimEnd();
@@ -1245,7 +1245,7 @@ namespace Zalrodex.Readers
             CardNumber = getStringASCII(file20c, 1, 16);
             var v = (int)file20c[0];
             Console.WriteLine("CardHolder = "+CardHolder+" cardNumber = "+CardNumber+" -> " + v);
-            var file20e = TacoReadEF(ICard, 0x050E, 4);
+            var file20e = TacoReadEF(SmartCard, 0x050E, 4);
             CardExpiration = (uint)tacoGetInt32(file20c, 61);
             LastDownload = (uint)tacoGetInt32(file20e, 0);
 
@@ -1469,14 +1469,14 @@ namespace Zalrodex.Readers
         private byte[] cardEFsign(int signatureLen)
         {
             PCSCResponse resp;
-            resp = ICard.Transmit(0x80, 0x2A, 0x90, 0x00, 0);
+            resp = SmartCard.Transmit(0x80, 0x2A, 0x90, 0x00, 0);
 
             if (resp.Status != 0x9000)
             {
                 throw new InvalidSCResponseException("Perform Hash command failed: " + resp.ToString());
             }
 
-            resp = ICard.Transmit(MF, 0x2a, 0x9e, 0x9a, signatureLen);
+            resp = SmartCard.Transmit(MF, 0x2a, 0x9e, 0x9a, signatureLen);
 
             if (resp.Status != 0x9000)
             {
@@ -1524,7 +1524,7 @@ namespace Zalrodex.Readers
         private static string getStringISO(byte[] data, int index, int count)
         {
             Encoding enc;
-            var zz = data[index];
+            var codePage = data[index];
 
             for (int i = 1; i < count; i++)
             {
@@ -1536,12 +1536,12 @@ namespace Zalrodex.Readers
             }
             try
             {
-                enc = Encoding.GetEncoding("ISO-8859-" + zz);
+                enc = Encoding.GetEncoding("ISO-8859-" + codePage);
             }
             catch
             {
-                Console.WriteLine("Warning using fallback encoding instead of " + zz);
-                enc = Encoding.GetEncoding("ISO-8859-1"); //fall back to the default encoding if the zz isn't valid
+                Console.WriteLine("Warning using fallback encoding instead of " + codePage);
+                enc = Encoding.GetEncoding("ISO-8859-1"); //fall back to the default encoding if the code page isn't valid
             }
             return enc.GetString(data, index + 1, count - 1);
         }
@@ -1822,7 +1822,7 @@ namespace Zalrodex.Readers
             String cardIccIdentification = "C";
 
             // Shared mode is used here, unlike the exclusive connection used elsewhere.
-            ICard.Reconnect(SHARE.Shared, PROTOCOL.T1, DISCONNECT.Unpower);
+            SmartCard.Reconnect(SHARE.Shared, PROTOCOL.T1, DISCONNECT.Unpower);
 
             var DFcurrent = Reader.MF;
             byte EFind = 0;
@@ -1851,7 +1851,7 @@ namespace Zalrodex.Readers
                         // The same time is written again at the end of the download, so both
                         // sections record it.
                         var t = (uint)(t0 - new DateTime(1970, 1, 1)).TotalSeconds;
-                        TacoUpdateBinary(ICard, 0x050E, 4, tacoGetInt32((int)t));
+                        TacoUpdateBinary(SmartCard, 0x050E, 4, tacoGetInt32((int)t));
 
                         cmdSelectAPP[0] = 0xff;
                         cmdSelectAPP[1] = 0x53;
@@ -1862,7 +1862,7 @@ namespace Zalrodex.Readers
                     }
                     try
                     {
-                        ICard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectAPP);
+                        SmartCard.Transmit(Reader.MF, 0xA4, 0x04, 0x0C, 6, cmdSelectAPP);
                     }
                     catch (Exception ex)
                     {
@@ -1935,7 +1935,7 @@ namespace Zalrodex.Readers
                             break;
                     }
                 }
-                readBuffer = TacoReadEF(ICard, EFList[EFind].EFnum, EFlen);
+                readBuffer = TacoReadEF(SmartCard, EFList[EFind].EFnum, EFlen);
                 if (EFList[EFind].EFnum == 0x0520)
                 {
                     nationIndex = readBuffer[0];
@@ -1980,7 +1980,7 @@ namespace Zalrodex.Readers
                             }
                             EFlen = (ushort)asn1Len;
                         }
-                        readBuffer = TacoReadEF(ICard, EFList[EFind].EFnum, EFlen);
+                        readBuffer = TacoReadEF(SmartCard, EFList[EFind].EFnum, EFlen);
                     }
                 }
 
@@ -2008,7 +2008,7 @@ namespace Zalrodex.Readers
 
             var t00 = DateTime.UtcNow;
             var tt = (uint)(t00 - new DateTime(1970, 1, 1)).TotalSeconds;
-            TacoUpdateBinary(ICard, 0x050E, 4, tacoGetInt32((int)tt));
+            TacoUpdateBinary(SmartCard, 0x050E, 4, tacoGetInt32((int)tt));
 
             // The name is C_<card number>_<country>_yyyyMMdd_HHmm.TGD, using UTC. nationIndex is
             // the first byte of 0x0520 and indexes countryList. Characters that are invalid in
