@@ -38,17 +38,17 @@ public class LisleMux
     public bool getPresent(int channel)
     {
         // Channels above 240 always read as having no card. A negative channel throws.
-        if (channel > 240) { return false; }
+        if (channel > LisleConst.MaxCardAddresses) { return false; }
         return cardPresent[channel];
     }
 
-    private void muxWrite(LislePacket txPpacket)
+    private void muxWrite(LislePacket txPacket)
     {
-        byte[] msg = txPpacket.serialize();
+        byte[] msg = txPacket.serialize();
         // Only packets whose command carries status bits are logged.
-        if (txPpacket.StatusResponseCode != 0)
+        if (txPacket.StatusResponseCode != 0)
         {
-            Console.WriteLine("[LISLEMUX " + port + "] TX " + txPpacket.ToString());
+            Console.WriteLine("[LISLEMUX " + port + "] TX " + txPacket.ToString());
         }
         _serialPort.Write(msg, 0, msg.Length);
     }
@@ -57,7 +57,7 @@ public class LisleMux
     /// WriteMutex serializes transfers. Releasing it in finally keeps the release on the thread
     /// that acquired it.
     /// </summary>
-    public bool muxTransfer(LislePacket txPpacket, InstructionCode inst, out LislePacket packet)
+    public bool muxTransfer(LislePacket txPacket, InstructionCode inst, out LislePacket packet)
     {
         packet = null;
 
@@ -67,7 +67,7 @@ public class LisleMux
             // Clearing the queue first keeps replies to earlier commands from being matched.
             rxQueue.Clear();
 
-            muxWrite(txPpacket);
+            muxWrite(txPacket);
 
             // Polls 700 times at 100 ms, about 70 s at worst. Packets for other channels or
             // instructions are dequeued and dropped.
@@ -76,7 +76,7 @@ public class LisleMux
                 if (rxQueue.TryDequeue(out var rxTemp))
                 {
                     Console.WriteLine("[LISLEMUX " + port + "] Dequeued " + rxTemp.InstructionCode.ToString());
-                    if (rxTemp.channel == txPpacket.channel)
+                    if (rxTemp.channel == txPacket.channel)
                     {
                         if (rxTemp.InstructionCode == inst)
                         {
@@ -130,13 +130,13 @@ public class LisleMux
             {
                 // totalReaders counts bytes before the first one whose low 5 bits are zero. For
                 // example, data {0x21, 0x25, 0x00} gives 2.
-                if ((packet.data[i] & 0x1F) == 0) { break; }
+                if ((packet.data[i] & LisleConst.StatusMask) == 0) { break; }
                 totalReaders += 1;
             }
 
             for (int i = 0; i < packet.data.Length; i++)
             {
-                var c = (StatusResponseCode)(packet.data[i] & 0x1F);
+                var c = (StatusResponseCode)(packet.data[i] & LisleConst.StatusMask);
                 var status = false;
                 if (c == StatusResponseCode.NoCardAtAddress)
                 {
@@ -202,7 +202,7 @@ public class LisleMux
         switch (FSM.status)
         {
             case 0:
-                if (b == 0x55)
+                if (b == LisleConst.SyncByte)
                 { // Begin of a transmission
                     FSM.crc = b;
                     FSM.status++;
@@ -221,26 +221,26 @@ public class LisleMux
                 break;
             case 1:
                 FSM.crc = (byte)(FSM.crc + b);
-                FSM.channel = (byte)b;
+                FSM.channel = b;
                 FSM.status++;
                 break;
             case 2:
-                FSM.crc = (byte)(FSM.crc + (byte)b);
-                FSM.dataLen = (byte)b;
+                FSM.crc = (byte)(FSM.crc + b);
+                FSM.dataLen = b;
                 FSM.pos = 0;
                 FSM.status++;
                 break;
             case 3:
-                FSM.crc = (byte)(FSM.crc + (byte)b);
+                FSM.crc = (byte)(FSM.crc + b);
                 if (b == 13)
                 {
                     // 13 is 0b1101, and clearing bit 3 leaves 0b0101, so the stored command is 5.
-                    FSM.command = (byte)(b & ~8);
+                    FSM.command = (byte)(b & ~LisleConst.LengthExtension);
                     FSM.status++;
                 }
                 else
                 {
-                    FSM.command = (byte)(b);
+                    FSM.command = b;
                     if (FSM.dataLen == 0)
                     {
                         FSM.status = 6;
@@ -252,7 +252,7 @@ public class LisleMux
                 }
                 break;
             case 4:
-                FSM.crc = (byte)(FSM.crc + (byte)b);
+                FSM.crc = (byte)(FSM.crc + b);
                 FSM.dataLen = FSM.dataLen | (b << 8);
                 // A length above 512 drops the frame and resyncs on the next 0x55.
                 if (FSM.dataLen > FSM.data.Length)
@@ -270,16 +270,16 @@ public class LisleMux
                     FSM.status = 0;
                     break;
                 }
-                FSM.data[FSM.pos] = (byte)(b);
+                FSM.data[FSM.pos] = b;
                 FSM.pos++;
-                FSM.crc = (byte)(FSM.crc + (byte)b);
+                FSM.crc = (byte)(FSM.crc + b);
                 if (FSM.pos == FSM.dataLen)
                 {
                     FSM.status++;
                 }
                 break;
             case 6:
-                FSM.crc = (byte)(FSM.crc + (byte)b);
+                FSM.crc = (byte)(FSM.crc + b);
                 // This matches LislePacket.calculateChecksum, whose checksum byte makes the frame
                 // total wrap to 0.
                 if (FSM.crc == 0)

@@ -10,7 +10,7 @@ public class LislePacket
         {
             // The top 3 bits are the instruction and the low 5 bits the status. For example,
             // command 0xC5 gives instruction 0xC0 and status 5.
-            return (InstructionCode)(command & 0xE0);
+            return (InstructionCode)(command & LisleConst.InstructionMask);
         }
     }
 
@@ -19,7 +19,7 @@ public class LislePacket
         get
         {
 
-            return (StatusResponseCode)(command & 0x1F);
+            return (StatusResponseCode)(command & LisleConst.StatusMask);
         }
     }
 
@@ -58,8 +58,8 @@ public class LislePacket
         // The length field is one byte and the extended form is never written, so data must be at
         // most 255 bytes.
         var res = new byte[1 + 1 + 1 + 1 + data.Length + 1];
-        // 0x55, the start byte the receive state machine waits for.
-        res[0] = 85;
+        // The start byte the receive state machine waits for.
+        res[0] = LisleConst.SyncByte;
         res[1] = channel;
         res[2] = (byte)data.Length;
         res[3] = command;
