@@ -33,7 +33,7 @@ public enum CARD_STATE
 
 /// <summary>
 /// What the reader is doing with its card; Reader.Status holds it as an int for the web front end
-/// (0, CARD_NONE, is also what ReadDriverCard resets it to).
+/// (CARD_NONE is also what ReadDriverCard resets it to).
 /// </summary>
 public enum CardState
 {

@@ -275,7 +275,7 @@ public class Config(ISqLiteDatabase sqLiteDatabase) : IConfig
                         System.Globalization.CultureInfo.InvariantCulture),
                     DtcoCompanySettings = new DtcoCompanySettings
                     {
-                        TachographFileFormat = 0
+                        TachographFileFormat = (double)TACHO_FILE_FORMAT.TGD
                     }
                 };
             }

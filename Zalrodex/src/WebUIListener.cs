@@ -160,7 +160,7 @@ namespace Zalrodex
                                 break;
                             }
 
-                            Account new_acc1 = new Account
+                            Account newAccount = new Account
                             {
                                 Username = account.Username,
                                 Password = account.Password != _config.PASSSTR
@@ -172,8 +172,8 @@ namespace Zalrodex
                             var databases = Array.Empty<string>();
                             if (_config.Accounts[account.Id].IsPartner)
                             {
-                                var result2 = AccountHelper.GetDatabasesFromPartner(new_acc1, out var dbsFromPartner);
-                                if (!result2)
+                                var fetched = AccountHelper.GetDatabasesFromPartner(newAccount, out var dbsFromPartner);
+                                if (!fetched)
                                 {
                                     DatabaseChangeEventHandler(null, DATABASE_EVENT.PARTNER_AUTH_ERROR);
                                     Console.WriteLine("[WebUIListener] EditUser skip as " +
@@ -192,11 +192,11 @@ namespace Zalrodex
                             {
                                 if (_config.Accounts[account.Id].Databases.TryGetValue(t, out Models.Database found_db))
                                 {
-                                    new_acc1.Databases[found_db.Name] = found_db;
+                                    newAccount.Databases[found_db.Name] = found_db;
                                 }
                                 else
                                 {
-                                    new_acc1.Databases[HttpUtility.HtmlDecode(t)] = new Models.Database
+                                    newAccount.Databases[HttpUtility.HtmlDecode(t)] = new Models.Database
                                     {
                                         Name = HttpUtility.HtmlDecode(t),
                                         Status = DATABASE_STATUS.connecting,
@@ -205,7 +205,7 @@ namespace Zalrodex
                                         DownloadFilesSince = DateTime.ParseExact("1989/01/01", "yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture),
                                         DtcoCompanySettings = new DtcoCompanySettings()
                                         {
-                                            TachographFileFormat = 0
+                                            TachographFileFormat = (double)TACHO_FILE_FORMAT.TGD
                                         }
                                     };
                                 }
@@ -221,7 +221,7 @@ namespace Zalrodex
                                 break;
                             }
 
-                            _config.TryAccountsOperation("update", account.Id, new_acc1, null,
+                            _config.TryAccountsOperation("update", account.Id, newAccount, null,
                                 _config.Accounts[account.Id]);
                             break;
                         }
@@ -314,10 +314,10 @@ namespace Zalrodex
                         case "DisableDatabases":
                         {
                             var status = DATABASE_STATUS.disabled;
-                            var dbsToEnable = JsonConvert.DeserializeObject<string[]>(data.Body) ?? Array.Empty<string>();
-                            Console.WriteLine("[USER ACTION] DISABLE DATABASES... " + string.Join(',', dbsToEnable));
+                            var dbsToDisable = JsonConvert.DeserializeObject<string[]>(data.Body) ?? Array.Empty<string>();
+                            Console.WriteLine("[USER ACTION] DISABLE DATABASES... " + string.Join(',', dbsToDisable));
 
-                            foreach (var t in dbsToEnable)
+                            foreach (var t in dbsToDisable)
                             {
                                 foreach (var account in _config.Accounts)
                                 {
@@ -340,34 +340,34 @@ namespace Zalrodex
                         
                         case "DeleteDatabases":
                         {
-                            var dbsToEnable = JsonConvert.DeserializeObject<string[]>(data.Body) ?? new string[0];
-                            Console.WriteLine("[USER ACTION] DELETE DATABASES... " + string.Join(',', dbsToEnable));
+                            var dbsToDelete = JsonConvert.DeserializeObject<string[]>(data.Body) ?? new string[0];
+                            Console.WriteLine("[USER ACTION] DELETE DATABASES... " + string.Join(',', dbsToDelete));
 
-                            DatabaseHelper.UnassignCardsOnReaders(_config, _rl!, dbsToEnable);
-                            _config.DeleteDatabasesFromArray(dbsToEnable);
+                            DatabaseHelper.UnassignCardsOnReaders(_config, _rl!, dbsToDelete);
+                            _config.DeleteDatabasesFromArray(dbsToDelete);
                             
                             break;
                         }
 
                         case "UpdateDatabasesConfig":
                         {
-                            var dbCfgToEnable = JsonConvert.DeserializeObject<Models.Database[]>(data.Body) ?? new Models.Database[0];
+                            var dbCfgToUpdate = JsonConvert.DeserializeObject<Models.Database[]>(data.Body) ?? new Models.Database[0];
                             Console.WriteLine("[USER ACTION] UPDATE DATABASES CONFIG... " + data.Body);
 
-                            for (var d = 0; d < dbCfgToEnable.Length; d++)
+                            for (var d = 0; d < dbCfgToUpdate.Length; d++)
                             {
                                 foreach (var pair in _config.Accounts)
                                 {
                                     var account = pair.Value;
-                                    if (!account.Databases.TryGetValue(dbCfgToEnable[d].Name, out var found_db))
+                                    if (!account.Databases.TryGetValue(dbCfgToUpdate[d].Name, out var found_db))
                                         continue;
 
                                     Models.Database changeddb = found_db;
-                                    changeddb.DownloadFiles = dbCfgToEnable[d].DownloadFiles;
-                                    changeddb.DownloadFilesSince = dbCfgToEnable[d].DownloadFilesSince;
+                                    changeddb.DownloadFiles = dbCfgToUpdate[d].DownloadFiles;
+                                    changeddb.DownloadFilesSince = dbCfgToUpdate[d].DownloadFilesSince;
                                     changeddb.DownloadFilesFromVersion = null;
                                     _config.TryAccountsOperation("update", pair.Key, changeddb, changeddb.Name,
-                                        _config.Accounts[pair.Key].Databases[dbCfgToEnable[d].Name]);
+                                        _config.Accounts[pair.Key].Databases[dbCfgToUpdate[d].Name]);
                                     _dcm!.DatabasesConnections[_dcm.DatabaseConnectionId(pair.Value, changeddb)]
                                         .UpdateDatabase(changeddb);
                                     break;
@@ -393,9 +393,7 @@ namespace Zalrodex
                         case "ExportConfig":
                         {
                             Console.WriteLine("[USER ACTION] EXPORT CONFIG...");
-                            var pass = data.Body;
-
-                            var jsonExport = _config.Export(pass);
+                            var jsonExport = _config.Export(data.Body);
                             res.Name = "EncryptedConfig";
                             res.Body = jsonExport;
                             break;
@@ -404,14 +402,11 @@ namespace Zalrodex
                         case "ImportConfig":
                         {
                             Console.WriteLine("[USER ACTION] IMPORT CONFIG...");
-                            var iconfig = JsonConvert.DeserializeObject<ImportBody>(data.Body)!;
-                            var password = iconfig.Password;
-                            var file = iconfig.File;
-
-                            var igood = _config.Import(password, file);
+                            var importBody = JsonConvert.DeserializeObject<ImportBody>(data.Body)!;
+                            var imported = _config.Import(importBody.Password, importBody.File);
                             res.Name = "ImportResponse";
-                            res.Body = igood.ToString();
-                            if (igood)
+                            res.Body = imported.ToString();
+                            if (imported)
                             {
                                 Program.ReturnValue = 2;
                                 _dcm!.LastPartnerFetch = 0;
@@ -656,7 +651,7 @@ namespace Zalrodex
                                     var reader = rs[data.Body];
                                     if (!reader.Download)
                                     {
-                                        reader.Status = 0;
+                                        reader.Status = (int)CardState.CARD_NONE;
                                         reader.Completion = 0;
                                         reader.Download = true;
                                     }

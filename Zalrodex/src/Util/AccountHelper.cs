@@ -101,7 +101,7 @@ namespace Zalrodex.Util
                                             Status = DATABASE_STATUS.connecting,
                                             DtcoCompanySettings = new()
                                             {
-                                                TachographFileFormat = 0
+                                                TachographFileFormat = (double)TACHO_FILE_FORMAT.TGD
                                             }
                                         });
                                     }
