@@ -522,8 +522,6 @@ namespace Zalrodex.Database
                 _config.TryAccountsOperation("update", AccountKey, newDb, newDb.Name, _config.Accounts[AccountKey].Databases[CurrentDatabase.Name]);
             }
             NotifyChange(DATABASE_EVENT.NEW_OPERATION);
-
-            Parser.time();
         }
         
         private void UploadTask(object? state) // CancellationToken object
@@ -713,7 +711,7 @@ namespace Zalrodex.Database
                         if (CurrentDatabase.Status == DATABASE_STATUS.error || CurrentDatabase.Status == DATABASE_STATUS.disabled || !CurrentDatabase.IsManageCardsRolePresent)
                             break;
 
-                        var readJobsResult = CurrentGeotabClient.SendRcsMessage(("READ_JOB", (object)_config.StateInformation!));
+                        var readJobsResult = CurrentGeotabClient.SendRcsMessage(("READ_JOB", _config.StateInformation));
                         if (readJobsResult.Status != OPERATION_STATUS.OK)
                         {
                             AnalyzeOperationResponse(readJobsResult.Status);
@@ -780,9 +778,9 @@ namespace Zalrodex.Database
                         {
                             // ToDictionary throws on duplicate command ids. The outer catch then
                             // drops this whole pass.
-                            var cmdJobsDictionary = new Dictionary<string, CmdJob>(cmdJobs.ToDictionary(val => val.Id));
+                            var cmdJobsDictionary = cmdJobs.ToDictionary(val => val.Id);
 
-                            foreach (var diagnosticJob in cmdJobs!.Where(job => !_lastCmdJobs.Contains(job.Id)))
+                            foreach (var diagnosticJob in cmdJobs.Where(job => !_lastCmdJobs.Contains(job.Id)))
                             {
                                 _lastJobRequest = Parser.time();
                                 // Command ids use a smaller window of the last 10.
@@ -839,7 +837,7 @@ namespace Zalrodex.Database
                             // messages might not be sent before that.
                             if (cmdJobsDictionary.Any(job => job.Value.Type == "REBOOT"))
                             {
-                                foreach (var replyJob in cmdJobsDictionary.Where(replyJob => replyJob.Value.ReplyData is not null).Select(replyJob => ("REPLY_TO_JOB", (object)_config.StateInformation!, new KeyValuePair<string, string>(replyJob.Key, JsonConvert.SerializeObject(new { data = replyJob.Value.ReplyData, _meta = _config.StateInformation! })))))
+                                foreach (var replyJob in cmdJobsDictionary.Where(replyJob => replyJob.Value.ReplyData is not null).Select(replyJob => ("REPLY_TO_JOB", _config.StateInformation, new KeyValuePair<string, string>(replyJob.Key, JsonConvert.SerializeObject(new { data = replyJob.Value.ReplyData, _meta = _config.StateInformation })))))
                                 {
                                     CurrentGeotabClient.SendRcsMessage(replyJob);
                                 }
@@ -850,7 +848,7 @@ namespace Zalrodex.Database
                             {
                                 // Without a reboot, replies go to the outgoing queue for this
                                 // database, and SendRcsMessagesTask sends them.
-                                foreach (var replyJob in cmdJobsDictionary.Where(replyJob => replyJob.Value.ReplyData is not null).Select(replyJob => ("REPLY_TO_JOB", (object)_config.StateInformation!, new KeyValuePair<string, string>(replyJob.Key, JsonConvert.SerializeObject(new { data = replyJob.Value.ReplyData, _meta = _config.StateInformation! })))))
+                                foreach (var replyJob in cmdJobsDictionary.Where(replyJob => replyJob.Value.ReplyData is not null).Select(replyJob => ("REPLY_TO_JOB", _config.StateInformation, new KeyValuePair<string, string>(replyJob.Key, JsonConvert.SerializeObject(new { data = replyJob.Value.ReplyData, _meta = _config.StateInformation })))))
                                 {
                                     _config.EnqueueMessage(replyJob, CurrentDatabase.Name);
                                 }
