@@ -1,10 +1,10 @@
 namespace Zalrodex;
 
+/// <summary>
+/// Bit flags; T0orT1 combines T0 and T1 so either can be negotiated.
+/// </summary>
 public enum PROTOCOL
 {
-    /// <summary>
-    /// Bit flags; T0orT1 combines T0 and T1 so either can be negotiated.
-    /// </summary>
     Undefined = 0x0000,
     T0 = 0x0001,
     T1 = 0x0002,

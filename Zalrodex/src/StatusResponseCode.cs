@@ -1,10 +1,10 @@
 namespace Zalrodex;
 
+/// <summary>
+/// Reader status byte values; 0x00-0x06 are states, 0x18-0x1D are errors.
+/// </summary>
 public enum StatusResponseCode
 {
-    /// <summary>
-    /// Reader status byte values; 0x00-0x06 are states, 0x18-0x1D are errors.
-    /// </summary>
     NoCardAtAddress = 0x00,
     NoCardInReader = 0x01,
     CardInReaderIdle = 0x02,

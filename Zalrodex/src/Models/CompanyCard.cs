@@ -1,10 +1,10 @@
 namespace Zalrodex.Models
 {
+    /// <summary>
+    /// A struct, so changing a copy taken from a collection leaves the stored value unchanged.
+    /// </summary>
     public struct CompanyCard
     {
-        /// <summary>
-        /// A struct, so changing a copy taken from a collection leaves the stored value unchanged.
-        /// </summary>
         public string icc { get; set; }
         /// <summary>
         /// Minimized form of a reader's ATR. Eg. 3F778131806543311B930186 instead of 3B778131806543311B93018689
