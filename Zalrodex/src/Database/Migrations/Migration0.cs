@@ -95,7 +95,7 @@ public class Migration0(IConfig config, ISqLiteDatabase sqLiteDatabase) : IMigra
             // Accounts starts empty; later code that decrypts this column must cope with an empty
             // string on a fresh database.
             insertCmd.Parameters.AddWithValue("@Accounts", "");
-            insertCmd.Parameters.AddWithValue("@UpdatesServerUrl", "https://drive.google.com/uc?id=YOUR_FILE_ID&export=download");
+            insertCmd.Parameters.AddWithValue("@UpdatesServerUrl", Config.UpdatesServerUrl);
             insertCmd.Parameters.AddWithValue("@DownloadDir", $"{Path.Combine(path, "DTCO_Files")}");
             insertCmd.Parameters.AddWithValue("@MyServer", "my.geotab.com");
             insertCmd.Parameters.AddWithValue("@UseLogger", true);

@@ -154,7 +154,7 @@ public class Migration1(IConfig config, ISqLiteDatabase sqLiteDatabase) : IMigra
             command.ExecuteNonQuery();
 
             command.CommandText = "UPDATE ServiceConfiguration SET UpdatesServerUrl = @url";
-            command.Parameters.AddWithValue("@url", "https://drive.google.com/uc?id=YOUR_FILE_ID&export=download");
+            command.Parameters.AddWithValue("@url", Config.UpdatesServerUrl);
             command.ExecuteNonQuery();
 
             // An empty salt is the version 1 form; resetting the cache makes the fingerprint be
