@@ -24,8 +24,8 @@ internal class PCSCReader : ISmartCard
     // Product name
     private readonly string _readerName;
 
-    // Card connection protocol
-    private IntPtr _pci = IntPtr.Zero;
+    // Handle of the card connection
+    private IntPtr _cardHandle = IntPtr.Zero;
 
     private ICardReader? _cardConnection;
 
@@ -155,7 +155,7 @@ internal class PCSCReader : ISmartCard
                 shareMode,
                 preferredProtocols);
             _currentProtocol = _cardConnection.Protocol;
-            _pci = _cardConnection.CardHandle.Handle;
+            _cardHandle = _cardConnection.CardHandle.Handle;
         }
         catch (UnpoweredCardException)
         {
@@ -212,7 +212,7 @@ internal class PCSCReader : ISmartCard
     }
 
     /// <summary>
-    /// This does nothing when not connected. After success, _cardConnection is null and _pci is
+    /// This does nothing when not connected. After success, _cardConnection is null and _cardHandle is
     /// zero.
     /// </summary>
     public void Disconnect(DISCONNECT disposition)
@@ -226,7 +226,7 @@ internal class PCSCReader : ISmartCard
             _cardConnection.Disconnect(disposition);
             _cardConnection.Dispose();
             _cardConnection = null;
-            _pci = IntPtr.Zero;
+            _cardHandle = IntPtr.Zero;
         }
         catch (InvalidValueException e)
         {
@@ -242,7 +242,7 @@ internal class PCSCReader : ISmartCard
                     _cardConnection = null;
                 }
 
-                _pci = IntPtr.Zero;
+                _cardHandle = IntPtr.Zero;
             }
             else
             {
@@ -255,7 +255,7 @@ internal class PCSCReader : ISmartCard
             Console.WriteLine($"{_logName} Disconnect exception {e.Message}{e.StackTrace}");
             _cardConnection?.Dispose();
             _cardConnection = null;
-            _pci = IntPtr.Zero;
+            _cardHandle = IntPtr.Zero;
             throw;
         }
     }
@@ -268,15 +268,13 @@ internal class PCSCReader : ISmartCard
     {
         try
         {
-            var tempRecvLen = (int)pcbRecvLength;
-            
             pcbRecvLength = (uint)_cardConnection.Transmit(
                 SCardPCI.GetPci(_currentProtocol),
                 pbSendBuffer,
                 (int)cbSendLength,
                 IntPtr.Zero,
                 pbRecvBuffer,
-                tempRecvLen);
+                (int)pcbRecvLength);
 
             return true;
         }
@@ -296,33 +294,33 @@ internal class PCSCReader : ISmartCard
     {
         try
         {
-            byte[] arrReadImage;
+            byte[] sendBuffer;
             byte[] recvBuffer = new byte[512];
             uint recvBufferSize = (uint)recvBuffer.Length;
 
             if (data == null)
             {
-                arrReadImage = new byte[4 + ((le != 0) ? 1 : 0)];
-                if (0 != le) arrReadImage[4] = (byte)le;
+                sendBuffer = new byte[4 + ((le != 0) ? 1 : 0)];
+                if (0 != le) sendBuffer[4] = (byte)le;
             }
             else
             {
                 // Lc is a single byte, so data must be at most 255 bytes for the length to be
                 // encoded correctly.
-                arrReadImage = new byte[5 + data.Length];
+                sendBuffer = new byte[5 + data.Length];
                 for (var k = 0; k < data.Length; k++)
                 {
-                    arrReadImage[5 + k] = data[k];
+                    sendBuffer[5 + k] = data[k];
                 }
-                arrReadImage[4] = (byte)data.Length;
+                sendBuffer[4] = (byte)data.Length;
             }
 
-            arrReadImage[0] = cla;
-            arrReadImage[1] = ins;
-            arrReadImage[2] = p1;
-            arrReadImage[3] = p2;
+            sendBuffer[0] = cla;
+            sendBuffer[1] = ins;
+            sendBuffer[2] = p1;
+            sendBuffer[3] = p2;
             
-            Transmit(arrReadImage, (uint)arrReadImage.Length, recvBuffer, ref recvBufferSize);
+            Transmit(sendBuffer, (uint)sendBuffer.Length, recvBuffer, ref recvBufferSize);
 
             // Only the received bytes are copied, up to the 512-byte buffer.
             var response = new byte[recvBufferSize];
@@ -347,7 +345,7 @@ internal class PCSCReader : ISmartCard
         try
         {
             // Returns an empty array when not connected or when the read fails.
-            pbAttr = _cardConnection != null ? _cardConnection.GetAttrib((SCardAttribute)(int)attribId) : [];
+            pbAttr = _cardConnection != null ? _cardConnection.GetAttrib((SCardAttribute)attribId) : [];
         }
         catch (Exception e)
         {
