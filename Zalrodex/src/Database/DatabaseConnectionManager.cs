@@ -294,7 +294,7 @@ namespace Zalrodex.Database
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine($"[DATABASE_CONNECTION_MANAGER] {e.ToString()}");
+                    Console.WriteLine($"[DATABASE_CONNECTION_MANAGER] {e}");
                 }
             }
         }

@@ -331,7 +331,7 @@ internal class FileLogWriter : TextWriter
             try
             {
                 var directoryInfo = new DirectoryInfo(_path);
-                var filessInRange = directoryInfo.GetFiles().Where(file =>
+                var filesInRange = directoryInfo.GetFiles().Where(file =>
                 {
                     if (!Regex.IsMatch(file.Name, @"^\d{4}-((0\d)|(1[012]))-(([012]\d)|3[01]).*"))
                     {
@@ -341,13 +341,13 @@ internal class FileLogWriter : TextWriter
                     return fromDate.CompareTo(parsedDate) <= 0 && toDate.CompareTo(parsedDate) >= 0;
                 }).ToArray();
 
-                if (filessInRange.Length <= 0)
+                if (filesInRange.Length <= 0)
                 {
                     return "Error: no log files found in search range.";
                 }
 
                 long totalSizeOfZip = 0;
-                foreach (var fileLog in filessInRange)
+                foreach (var fileLog in filesInRange)
                 {
                     // Only .zip files count toward the early limit, but earlier .txt sizes still
                     // add to the running total.
@@ -361,7 +361,7 @@ internal class FileLogWriter : TextWriter
                 using var zipMemoryStream = new MemoryStream();
                 using (var archive = new ZipArchive(zipMemoryStream, ZipArchiveMode.Create, true))
                 {
-                    foreach (var fileReference in filessInRange)
+                    foreach (var fileReference in filesInRange)
                     {
                         if (fileReference.Extension == ".zip")
                         {

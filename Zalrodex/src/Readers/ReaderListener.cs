@@ -295,14 +295,13 @@ internal class ReaderListener : IReaderListener
                 {
                     foreach (var reader in _config.Readers.Keys)
                     {
-                        // The flag covers both the PCSC list and the rack list. A reader is kept if
-                        // its name appears in either.
-                        var foundInPcsc = false;
+                        // A reader is kept if its name appears in the PCSC list or the rack list.
+                        var found = false;
                         foreach (var rcsReader in newReaders)
                         {
                             if (rcsReader == reader)
                             {
-                                foundInPcsc = true;
+                                found = true;
                                 break;
                             }
                         }
@@ -311,12 +310,12 @@ internal class ReaderListener : IReaderListener
                         {
                             if (rcsReader == reader)
                             {
-                                foundInPcsc = true;
+                                found = true;
                                 break;
                             }
                         }
 
-                        if (!foundInPcsc)
+                        if (!found)
                         {
                             destroyQueue.Add(reader);
                         }

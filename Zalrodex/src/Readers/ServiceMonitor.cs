@@ -55,7 +55,7 @@ namespace Zalrodex.Readers
 
                         // Any state other than Running, including StartPending or Paused, counts
                         // as down.
-                        var serverStatus = status == ServiceControllerStatus.Running ? true : false;
+                        var serverStatus = status == ServiceControllerStatus.Running;
 
                         // The log line is written, and the flag set, only when the state changes.
                         if (Config.IsReadersServiceUp != serverStatus)

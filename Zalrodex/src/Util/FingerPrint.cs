@@ -20,11 +20,11 @@ namespace Zalrodex.Util
 
                 try { cpu = CpuId(); }  catch (Exception ex) { Console.WriteLine($"[FingerPrint] Exception when generating CPU ID: {ex.Message} {ex.StackTrace}"); }
                 try { baseid = BaseId(); } catch (Exception ex) { Console.WriteLine($"[FingerPrint] Exception when generating Base ID: {ex.Message} {ex.StackTrace}"); }
-                if (Program.IsLinux() == true) {
+                if (Program.IsLinux()) {
                     try { systemid = SystemId(); } catch (Exception ex) { Console.WriteLine($"[FingerPrint] Exception when generating System ID: {ex.Message} {ex.StackTrace}"); }
                 }
 
-                string[] id = (Program.IsLinux() == true ? GetHash("CPU >> " + cpu + "\nBASE >> " + baseid + "\nSYSTEM >> " + systemid + "\nSALT >> " + config.Salt)
+                string[] id = (Program.IsLinux() ? GetHash("CPU >> " + cpu + "\nBASE >> " + baseid + "\nSYSTEM >> " + systemid + "\nSALT >> " + config.Salt)
                                                          : GetHash("CPU >> " + cpu + "\nBASE >> " + baseid + "\nSALT >> " + config.Salt)).Split('-');
                 for (int i = 0; i < id.Length; i++)
                 {
@@ -49,8 +49,7 @@ namespace Zalrodex.Util
         {
             SHA256 sha256 = SHA256.Create();
             ASCIIEncoding encoding = new ASCIIEncoding();
-            byte[] stream = null;
-            stream = sha256.ComputeHash(encoding.GetBytes(s));
+            byte[] stream = sha256.ComputeHash(encoding.GetBytes(s));
 
             return GetHexString(stream);
         }
@@ -62,15 +61,15 @@ namespace Zalrodex.Util
             {
                 byte b = bt[i];
                 int n, n1, n2;
-                n = (int)b;
+                n = b;
                 n1 = n & 15;
                 n2 = (n >> 4) & 15;
                 if (n2 > 9)
-                    s += ((char)(n2 - 10 + (int)'A')).ToString();
+                    s += ((char)(n2 - 10 + 'A')).ToString();
                 else
                     s += n2.ToString();
                 if (n1 > 9)
-                    s += ((char)(n1 - 10 + (int)'A')).ToString();
+                    s += ((char)(n1 - 10 + 'A')).ToString();
                 else
                     s += n1.ToString();
                 if ((i + 1) != bt.Length && (i + 1) % 2 == 0)
@@ -84,7 +83,7 @@ namespace Zalrodex.Util
         private static string Identifier(string wmiClass, string wmiProperty, string wmiMustBeTrue)
         {
             string result = "";
-            if (Program.IsWindows() == true)
+            if (Program.IsWindows())
             {
                 ManagementClass mc = new ManagementClass(wmiClass);
                 ManagementObjectCollection moc = mc.GetInstances();
@@ -114,7 +113,7 @@ namespace Zalrodex.Util
         private static string Identifier(string wmiClass, string wmiProperty)
         {
             string result = "";
-            if (Program.IsWindows() == true)
+            if (Program.IsWindows())
             {
                 ManagementClass mc = new ManagementClass(wmiClass);
                 ManagementObjectCollection moc = mc.GetInstances();
@@ -154,7 +153,7 @@ namespace Zalrodex.Util
             // Uses first CPU identifier available in order of preference
             // Don't get all identifiers, as it is very time consuming
             string retVal = "";
-            if (Program.IsWindows() == true)
+            if (Program.IsWindows())
             {
                 retVal = Identifier("Win32_Processor", "UniqueId");
                 if (retVal == "")
@@ -197,7 +196,7 @@ namespace Zalrodex.Util
         private static string SystemId()
         {
             string systemid;
-            if (Program.IsLinux() == true)
+            if (Program.IsLinux())
             {
                 using Process p = new Process();
                 p.StartInfo.FileName = "dmidecode"; // -s system-uuid (needs root)
@@ -265,7 +264,7 @@ namespace Zalrodex.Util
         // Return a hardware identifier based on WMI.
         private static string BaseId()
         {
-            if (Program.IsWindows() == true)
+            if (Program.IsWindows())
             {
                 // Uses Model, Manufacturer, Name and SerialNumber
                 // Don't get all identifiers, as it is very time consuming

@@ -33,7 +33,7 @@ namespace Zalrodex.Util
                     {
                         var buffer = new byte[512];
                         var bytesRead = 0;
-                        while ((bytesRead = (int)responseStream.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
+                        while ((bytesRead = responseStream.BaseStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             memoryStream.Write(buffer, 0, bytesRead);
                         }
